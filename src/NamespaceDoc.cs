@@ -1,0 +1,9 @@
+namespace SAP.Middleware.Connector
+{
+    /// <summary>
+    /// SAP .NET Connector Namespace
+    /// </summary>
+    internal class NamespaceDoc
+    {
+    }
+}

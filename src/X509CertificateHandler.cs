@@ -1,0 +1,87 @@
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+
+namespace SAP.Middleware.Connector
+{
+    class X509CertificateHandler
+    {
+        private readonly X509Certificate2Collection certs;
+        private X509Store moveX509Store;
+        private readonly RemoteCertificateValidationCallback remoteCertificateValidationCallback;
+        private readonly LocalCertificateSelectionCallback localCertificateSelectionCallback;
+
+        public X509CertificateHandler(bool trustAll)
+        {
+            if (trustAll)
+            {
+                certs = new X509Certificate2Collection();
+                remoteCertificateValidationCallback = TrustAllServers;
+            }
+            else
+            {
+                moveX509Store = RfcDestinationManager.GetCertStore();
+                if (moveX509Store == null)
+                {
+                    throw new RfcCommunicationException(CPIC_CM.CM_PARAMETER_ERROR,
+                        "Cert store is not initialized, check trace.", RfcBaseException.NCO_ERROR_MISSING_PARAMETER);
+                }
+                certs = moveX509Store.Certificates;
+                remoteCertificateValidationCallback = ValidateServerCertificate;
+            }
+            localCertificateSelectionCallback = SelectLocalCertificate;
+        }
+
+        ~X509CertificateHandler()
+        {
+            if (moveX509Store != null && moveX509Store != RfcDestinationManager.GetCertStore())
+            {
+                moveX509Store.Close();
+            }
+        }
+
+        public X509Certificate2Collection GetX509Certificates()
+        {
+            return (certs);
+        }
+
+        public RemoteCertificateValidationCallback getRemoteCertificateValidationCallback()
+        {
+            return (remoteCertificateValidationCallback);
+        }
+
+        public LocalCertificateSelectionCallback getLocalCertificateSelectionCallback()
+        {
+            return (localCertificateSelectionCallback);
+        }
+
+        private static bool ValidateServerCertificate(
+         object sender,
+          X509Certificate certificate,
+          X509Chain chain,
+          SslPolicyErrors sslPolicyErrors)
+        {
+            return sslPolicyErrors == SslPolicyErrors.None;
+        }
+
+        private static bool TrustAllServers(
+          object sender,
+          X509Certificate certificate,
+          X509Chain chain,
+          SslPolicyErrors sslPolicyErrors)
+        {
+            return true;
+        }
+
+        private static X509Certificate SelectLocalCertificate(
+            object sender,
+            string targetHost,
+            X509CertificateCollection localCertificates,
+            X509Certificate remoteCertificate,
+            string[] acceptableIssuers)
+        {
+
+            return null;
+        }
+
+    }
+}
