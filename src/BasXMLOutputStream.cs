@@ -206,7 +206,7 @@ namespace SAP.Middleware.Connector
                 // before it.
                 compressor.Close();
             }
-            connection.WriteRfcData(isStreamForClassException ? RFCID.ClassExceptionEnd : RFCID.BasXmlFinit, null, 0);
+            connection.WriteRfcData(isStreamForClassException ? RFCID.ClassExceptionEnd : RFCID.BasXmlFinit, (byte[])null, 0);
         }
     }
 }

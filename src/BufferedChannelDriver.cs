@@ -89,7 +89,10 @@ namespace SAP.Middleware.Connector
                 result += lBytesToCopy;
                 count -= lBytesToCopy;
                 this.ResetBuffer();
-                this.bytesInBuffer = lBytesToCopy = this.driver.Read(this.internalBuffer, count);
+                this.bytesInBuffer = lBytesToCopy = this.driver.Read(this.internalBuffer, Math.Min(count, BUFFER_SIZE));
+                // A WebSocket driver returns 0 for a control frame; any other driver only at end of stream.
+                if (lBytesToCopy == 0 && !(this.driver is WebSocketDriver))
+                    throw new RfcCommunicationException("read: end of stream reached", RfcBaseException.NCO_INVALID_PROTOCOL);
             }
 
             // The final part fits inside what is buffered, so position moves forward and the rest

@@ -423,7 +423,7 @@ namespace SAP.Middleware.Connector
 
 				ProcessingState nextProcessingState = nextState;
 
-				if (compMode == (byte)'I') container.SetValue(elementIndex, null);
+				if (compMode == (byte)'I') container.SetValue(elementIndex, (object)null);
 				else
 				{
 					CbMetadata.ColumnMetadata colMetadata = GetCbMetadata()[metadataColIndex];

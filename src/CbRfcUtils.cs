@@ -37,6 +37,7 @@ namespace SAP.Middleware.Connector
             TIME2 = 14,
 
             BIN_FLOAT64 = 19,
+            UTCTIME = 20,
             DEC_FLOAT64 = 21,
             DEC_FLOAT128 = 22,
 
@@ -953,7 +954,8 @@ namespace SAP.Middleware.Connector
         {
             NO_DELTA = 0,
             LINE_DELTA = 1,
-            TABLE_DELTA = 2
+            TABLE_DELTA = 2,
+            REWRITE_TABLE = TABLE_DELTA
         }
         #endregion
     }

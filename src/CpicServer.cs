@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using SAP.Middleware.Connector.CpicLib;
 
 namespace SAP.Middleware.Connector {
     /// <summary>The External Server - to be instantiated internally when options in <code>RfcConfigParameters</code>

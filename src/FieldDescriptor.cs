@@ -97,7 +97,7 @@ namespace SAP.Middleware.Connector
         /// </summary>
         public override void ResetValue(object component)
         {
-            ((IRfcDataContainer)((RfcStructureView)component).Row).SetValue(fieldMeta.Name, null);
+            ((IRfcDataContainer)((RfcStructureView)component).Row).SetValue(fieldMeta.Name, (object)null);
         }
 
         public override void SetValue(object component, object value)

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using SAP.Middleware.Connector.CpicLib;
 
 namespace SAP.Middleware.Connector {
 	// change parameters not only to the next connection, but also to the current and idle connections of a cpic driver

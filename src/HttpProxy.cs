@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using SAP.Middleware.Connector.CpicLib;
 
 namespace SAP.Middleware.Connector {
     /// <summary>

@@ -223,7 +223,7 @@ namespace SAP.Middleware.Connector
         [ManagementEnumerator]
         public static IEnumerable<WmiRfcDestination> GetInstances()
         {
-            RfcDestination[] dests = RfcDestinationManager.Destinations;
+            RfcDestination[] dests = RfcDestinationManager.Destinations.ToArray();
             foreach (RfcDestination dest in dests)
             {
                 if (dest != null)
@@ -615,8 +615,8 @@ namespace SAP.Middleware.Connector
             msserv = server.GetParameterValue("MSSERV") ?? "";
             sysid = server.GetParameterValue("SYSID") ?? "";
             group = server.GetParameterValue("GROUP") ?? "";
-            regCount = server.RegistrationCount;
-            maxRegCount = server.MaxRegistrationCount;
+            regCount = server.ConnectionCount;
+            maxRegCount = server.MaxConnectionCount;
             repoDest = server.GetParameterValue("REPOSITORY_DESTINATION") ?? "";
             connCount = server.ConnectionsCount;
             usedConnCount = server.ActiveConnectionCount;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace SAP.Middleware.Connector
 {
-    internal class RfcAbapObject : RfcDataContainer<RfcAttributeMetadata>, IRfcAbapObject
+    internal class RfcAbapObject : RfcDataContainer<RfcAttributeMetadata>, IRfcAbapObject, IRfcType
     {
         internal RfcAbapObject(RfcAbapObjectMetadata metadata) :
             base(metadata, true)

@@ -689,11 +689,6 @@ namespace SAP.Middleware.Connector
                                 readPosition++;
                                 currentState = State.ATTRIBUTE;
                                 ReadToken();
-                                // An attribute inside discarded content is read and then handled
-                                // as if an end tag followed. This step also skips the next byte
-                                // without checking it.
-                                readPosition++;
-                                ProcessEndTag();
                             }
                             continue;
 

@@ -9,6 +9,7 @@ namespace SAP.Middleware.Connector
    using System.Collections.Generic;
 
    using System.Threading;
+   using SAP.Middleware.Connector.CpicLib;
 
     /// <summary>
     /// This class represents an <see cref="RfcConnection"/> to an AS.

@@ -40,6 +40,7 @@ namespace SAP.Middleware.Connector
             ACTIVE = 0,
             STATEFUL = 1,
             POOLED = 2,
+            STATELESS = ACTIVE,
         }
 
         public RfcConnectionData()

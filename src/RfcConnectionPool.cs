@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Text;
 using System.Reflection;
+using SAP.Middleware.Connector.CpicLib;
 
 namespace SAP.Middleware.Connector
 {

@@ -587,7 +587,7 @@ namespace SAP.Middleware.Connector {
                             if (elementValues[index] == null) {
                                 // The structure is created only when there is text to parse into
                                 // it.
-                                elementValues[index] = stype.CreateContainer();
+                                elementValues[index] = ((IRfcTypeMetadata)stype).CreateContainer();
                             }
                             ((IRfcStructure) elementValues[index]).Destringify(new string(value));
                         }
@@ -834,7 +834,7 @@ namespace SAP.Middleware.Connector {
                             }
                         } else {
                             if (elementValues[index] == null) {
-                                elementValues[index] = stype.CreateContainer();
+                                elementValues[index] = ((IRfcTypeMetadata)stype).CreateContainer();
                             }
                             ((IRfcStructure) elementValues[index]).Destringify(value);
                         }

@@ -45,7 +45,7 @@ namespace SAP.Middleware.Connector {
 		private RfcConfigParameters configurationParameters;
 		private readonly RfcConfigParameters parameters;
 		private RfcSystemAttributes attributes;
-		private RfcRepository repository;
+		internal RfcRepository repository;
 		private RfcDestination repositoryDestination;
 		private bool isShutDown;
 		private ConfigurationState state;
@@ -898,7 +898,7 @@ namespace SAP.Middleware.Connector {
 		}
 
 		internal virtual void UpdateOrRemove(RfcConfigParameters updatedParameters,
-			bool mergeUpdatedParameters) {
+			bool mergeUpdatedParameters = false) {
 			// The trace level is read once before locking, so one call traces consistently even if
 			// the update changes the level.
 			uint localTraceLevel = traceLevel.level;

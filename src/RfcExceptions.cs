@@ -295,12 +295,10 @@ namespace SAP.Middleware.Connector
             // push it past this, and the builder then grows as usual.
             StringBuilder sb = new StringBuilder(t100Message, messageLength);
 
-            messageLength = sb.Length;
-
             // Bare placeholders without a digit are numbered in the order they appear, starting at
             // 1, so "& and &" becomes "&1 and &2".
             int nextParameter = 1;
-            for (int i = 0; i < messageLength; i++)
+            for (int i = 0; i < sb.Length; i++)
             {
                 char c = sb[i];
 
@@ -309,7 +307,7 @@ namespace SAP.Middleware.Connector
                 // "&n" followed by x, where n is the next parameter number.
                 if (c == '$')
                 {
-                    if (i < (messageLength - 1))
+                    if (i < (sb.Length - 1))
                     {
                         switch (sb[++i])
                         {
@@ -336,7 +334,7 @@ namespace SAP.Middleware.Connector
                 }
                 else if (c == '&')
                 {
-                    if (i < (messageLength - 1))
+                    if (i < (sb.Length - 1))
                     {
                         switch (sb[++i])
                         {
@@ -351,14 +349,14 @@ namespace SAP.Middleware.Connector
                             // The "&V<digit>&" form is only looked at when at least two characters
                             // follow the 'V'. With fewer, the text is left unchanged.
                             case 'V':
-                                if (i < messageLength - 2)
+                                if (i < sb.Length - 2)
                                 {
                                     i++;
-                                    if (sb[i] == '1' || sb[i] == '2' || sb[i] == '3'
-                                        || (sb[i] == '4' && sb[i + 1] == '&'))
+                                    if (sb[i] >= '1' && sb[i] <= '4' && sb[i + 1] == '&')
                                     {
                                         sb.Remove(i - 1, 1);
-                                        sb.Remove(i + 1, 1);
+                                        sb.Remove(i, 1);
+                                        i--;
                                     }
                                 }
                                 break;

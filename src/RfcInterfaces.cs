@@ -109,6 +109,7 @@ namespace SAP.Middleware.Connector
 		/// on the numbers staying as they are.
 		/// </summary>
 		Starting = 0,
+		Initial = Starting,
 		Running = 1,
 		Broken = 2,
 		/// <summary>
@@ -138,6 +139,9 @@ namespace SAP.Middleware.Connector
 		TYPE0 = 0,
 		TYPE1 = 1,
 		TYPE2 = 2,
+		FLAT = TYPE0,
+		NESTED = TYPE1,
+		ANONYMOUS = TYPE2,
 	}
 
 	/// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Diagnostics;
 using System.Globalization;
+using SAP.Middleware.Connector.CpicLib;
 
 namespace SAP.Middleware.Connector
 {

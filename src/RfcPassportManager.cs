@@ -106,9 +106,7 @@ namespace SAP.Middleware.Connector
                 if (RfcUtilities.IsTraceOn(RfcTracing.PASSPORT))
                     RfcTrace.BeginApi(null, MethodBase.GetCurrentMethod(), clientPassportHandler == null ? null : clientPassportHandler.GetType().Name);
 
-                // This locks a different type object than registration does, so register and
-                // unregister are not mutually exclusive.
-                lock (typeof(RfcSessionManager))
+                lock (typeof(RfcPassportManager))
                 {
                     if (clientPassportHandler == null)
                         throw new RfcInvalidParameterException("Cannot unregister null");
@@ -176,8 +174,7 @@ namespace SAP.Middleware.Connector
                 if (RfcUtilities.IsTraceOn(RfcTracing.PASSPORT))
                     RfcTrace.BeginApi(null, MethodBase.GetCurrentMethod(), serverPassportHandler == null ? null : serverPassportHandler.GetType().Name);
 
-                // This locks a different type object than RegisterServerPassportHandler does.
-                lock (typeof(RfcSessionManager))
+                lock (typeof(RfcPassportManager))
                 {
                     if (serverPassportHandler == null)
                         throw new RfcInvalidParameterException("Cannot unregister null");

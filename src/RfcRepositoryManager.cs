@@ -97,7 +97,7 @@ namespace SAP.Middleware.Connector
                     {
                         rep.Release();
 
-                        destination.repository.RemoveDestination(destination);
+                        destination.repository.destinations.Remove(destination);
 
                         // Once the entry is removed, the next GetRepository for this system ID
                         // creates a new repository.

@@ -906,9 +906,10 @@ namespace SAP.Middleware.Connector
                                         ? (byte[])(currentValue = new byte[length])
                                         : (byte[])currentValue;
 
-                    // The leading "0" forms a two-digit hex string, so 'A' becomes 0x0A. Only byte
-                    // 0 is set, and the other bytes of an existing array are left as they were.
+                    // The leading "0" forms a two-digit hex string, so 'A' becomes 0x0A. Byte 0 is
+                    // set, and the other bytes of an existing array are cleared.
                     byteArray[0] = Byte.Parse("0" + value, NumberStyles.HexNumber);
+                    RfcUtilities.FillWith(byteArray, 1, (byte)0, length - 1);
                 }
                 catch (Exception ex)
                 {
@@ -918,7 +919,7 @@ namespace SAP.Middleware.Connector
 
         internal override void ConvertByte(byte value, ref object currentValue)
         {
-            // Unlike ConvertChar, a nonzero byte also clears bytes 1 and up of an existing array.
+            // Like ConvertChar, a nonzero byte also clears bytes 1 and up of an existing array.
             if (value == 0)
             {
                 if (currentValue != null)

@@ -62,6 +62,7 @@ namespace SAP.Middleware.Connector
 		private int statefulConnectionsCount;
 
 		private RfcServerMonitor monitor = null;
+		internal RfcPerformanceCounters perfCounters = new RfcPerformanceCounters();
 
 		internal List<RfcConnection> connections;
 		internal RfcConfigParameters parameters;
@@ -832,7 +833,7 @@ namespace SAP.Middleware.Connector
 				{
 					callStatistics.ExceptionThrown = e;
 					callStatistics.DeserializationTime = serverFunction.DeserializationTime;
-					callStatistics.ReceivingTime = conn.Driver.ReceivingTime;
+					callStatistics.ReceivingTime = (long)conn.Driver.ReceivingTime;
 					callStatistics.BytesReceived = conn.Driver.TotalReceivedBytes;
 					conn.OnServerCallEnd(serverFuncInfo.FunctionMetadata.Name, functionImp.Method.Name, name, callStatistics);
 				}
@@ -860,13 +861,14 @@ namespace SAP.Middleware.Connector
 			{
 				serverFunction.RfcSerialize(conn, null, RFCID.NotUsed);
 			}
+			perfCounters.Update(stopwatchFuncExec.ElapsedMilliseconds, (long)conn.Driver.TotalReceivedBytes, (long)conn.Driver.TotalSentBytes);
 
 			if (callStatistics != null)
 			{
 				callStatistics.DeserializationTime = serverFunction.DeserializationTime;
 				callStatistics.SerializationTime = serverFunction.SerializationTime;
-				callStatistics.ReceivingTime = conn.Driver.ReceivingTime;
-				callStatistics.SendingTime = conn.Driver.SendingTime;
+				callStatistics.ReceivingTime = (long)conn.Driver.ReceivingTime;
+				callStatistics.SendingTime = (long)conn.Driver.SendingTime;
 				callStatistics.BytesReceived = conn.Driver.TotalReceivedBytes;
 				callStatistics.BytesSent = conn.Driver.TotalSentBytes;
 				callStatistics.FunctionExecutionTime = stopwatchFuncExec.ElapsedMilliseconds;

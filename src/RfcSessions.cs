@@ -84,7 +84,7 @@ namespace SAP.Middleware.Connector {
                 }
                 try {
                     if (conn == null) {
-                        conn = Destination.GetClient(create: false);
+                        conn = Destination.GetClient(false);
                         conn.control.sessionId = SessionID;
                         conn.Stateful = true;
                     }
@@ -219,7 +219,7 @@ namespace SAP.Middleware.Connector {
                     // Each thread gets its own connection, so concurrent calls in one stateless
                     // session never share a connection.
                     if (!connPerThread.TryGetValue(thread, out conn)) {
-                        connPerThread[thread] = conn = Destination.GetClient(create: false);
+                        connPerThread[thread] = conn = Destination.GetClient(false);
                         conn.control.sessionId = SessionID;
                         conn.Stateful = false;
                     }

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace SAP.Middleware.Connector
 {
-	internal class RfcStructure : RfcDataContainer<RfcFieldMetadata>, IRfcStructure
+	internal class RfcStructure : RfcDataContainer<RfcFieldMetadata>, IRfcStructure, IRfcType
 	{
 		internal RfcStructure(RfcStructureMetadata metadata) : 
 			base(metadata, true)

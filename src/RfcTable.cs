@@ -304,6 +304,7 @@ namespace SAP.Middleware.Connector
                 // Inserts before the current row without moving currentIndex, so the new row
                 // becomes current and the former current row moves one index down.
                 rows.Insert(currentIndex, row);
+                ModifyCurrentIndex(currentIndex);
             }
         }
 
@@ -368,10 +369,7 @@ namespace SAP.Middleware.Connector
                 {
                     rows.Insert(row, new RfcStructure(Metadata.LineType));
                 }
-                if (currentIndex < 0)
-                {
-                    ModifyCurrentIndex(0);
-                }
+                ModifyCurrentIndex(row);
             }
         }
 
@@ -594,7 +592,7 @@ namespace SAP.Middleware.Connector
                         // written.
                         if (compressor.CompressedData.Count > 0)
                         {
-                            conn.WriteRfcData(RFCID.TableCompressedBlockEnd, null, 0);
+                            conn.WriteRfcData(RFCID.TableCompressedBlockEnd, (byte[])null, 0);
                         }
                     }
                 }

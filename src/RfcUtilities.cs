@@ -230,6 +230,22 @@ namespace SAP.Middleware.Connector
         }
 
         /// <summary>
+        /// Tells whether the <paramref name="length"/> elements from <paramref name="offset"/> on all equal <paramref name="obj"/>.
+        /// </summary>
+        internal static bool InitializedArray<T>(T obj, T[] a, int offset, int length)
+        {
+            EqualityComparer<T> comparer = EqualityComparer<T>.Default;
+            for (int i = offset; i < offset + length; i++)
+            {
+                if (!comparer.Equals(a[i], obj))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Convert a byte array to a hex string.
         /// </summary>
         /// <param name="ba">the byte array</param>
@@ -496,7 +512,7 @@ namespace SAP.Middleware.Connector
         /// <typeparam name="V">value type of the dictionary</typeparam>
         /// <param name="map">the dictionary to format</param>
         /// <returns>a humane readable format of the given dictionary</returns>
-        internal static String DictionaryToString<K, V>(Dictionary<K, V> map)
+        internal static String DictionaryToString<K, V>(this Dictionary<K, V> map)
         {
             if (map == null)
             {

@@ -24,7 +24,7 @@ namespace SAP.Middleware.Connector
 			buf = new byte[XML_BUFFER_CAPACITY];
 			this.conn = conn;
 			// The opening marker has no payload and must go out before any XMLData.
-			conn.WriteRfcData(RFCID.XMLParameter, null, 0);
+			conn.WriteRfcData(RFCID.XMLParameter, (byte[])null, 0);
 			pos = 0;
 		}
 
@@ -49,7 +49,7 @@ namespace SAP.Middleware.Connector
 		{
 			FlushBuffer();
 			// The flush must come before the closing marker so that no data follows it.
-			conn.WriteRfcData(RFCID.XMLParameter, null, 0);
+			conn.WriteRfcData(RFCID.XMLParameter, (byte[])null, 0);
 		}
 
 		private void FlushBuffer()

@@ -105,8 +105,8 @@ namespace SAP.Middleware.Connector {
                 if (useTLS) {
                     pureNetworkStream = CreateWrapperAndMeasurableStream(CreateSSLStream(stream));
                 }
-                else if (pureNetworkStream == null) {
-                    pureNetworkStream = CreateWrapperAndMeasurableStream(stream);
+                else {
+                    pureNetworkStream = CreateWrapperAndMeasurableStream(switchStream = new StreamSwitchStream(stream, new CancelableStream(stream, control)));
                 }
 #pragma warning restore CA2000 // Objects should not be double wrapped.
                 totalLengthStream = new TotalLengthRfcIOStream(pureNetworkStream);
@@ -226,8 +226,8 @@ namespace SAP.Middleware.Connector {
                     if (useTLS) {
                         pureNetworkStream = CreateWrapperAndMeasurableStream(CreateServersideSSLStream(stream));
                     }
-                    else if (pureNetworkStream == null) {
-                        pureNetworkStream = CreateWrapperAndMeasurableStream(stream);
+                    else {
+                        pureNetworkStream = CreateWrapperAndMeasurableStream(switchStream = new StreamSwitchStream(stream, new CancelableStream(stream, control)));
                     }
 #pragma warning restore CA2000 // Objects should not be double wrapped.
                     totalLengthStream = new TotalLengthRfcIOStream(pureNetworkStream);
@@ -269,7 +269,7 @@ namespace SAP.Middleware.Connector {
             if (bufferedByte >= 0) { // don't support offset for that case
                 buffer[offset] = System.Convert.ToByte(bufferedByte);
                 bufferedByte = -1;  // consume byte
-                return currentStream.Read(buffer, offset + 1, count - 1);
+                return count == 1 ? 1 : 1 + currentStream.Read(buffer, offset + 1, count - 1);
             } else {
                 return currentStream.Read(buffer, offset, count);
             }
@@ -442,14 +442,8 @@ namespace SAP.Middleware.Connector {
             if (this.State == InternalState.ACTIVE) {
                 try {
                     if (bufferedByte < 0) { // else special handling needed. 
-                        switchStream.Blocking = false;
-                        int probe;
-                        try {
-                            probe = currentStream.ReadByte();
-                        }
-                        finally {
-                            switchStream.Blocking = true;
-                        }
+                        // read only a byte the socket already holds: a timed-out read through an SslStream leaves it at end of stream
+                        int probe = tcpSocket.Client.Poll(0, SelectMode.SelectRead) && tcpSocket.Available > 0 ? currentStream.ReadByte() : -1;
                         if (probe >= 0) {
                             if ((probe & 0x0F) == testByte) {
                                 result = true;

@@ -54,6 +54,7 @@ namespace SAP.Middleware.Connector
             Type[] functionHandlers, RfcRepository repository)
             : base(rfcServerName, configParameters, functionHandlers, repository)     
         {
+            this.ConnectionCount = 0;
             Initialize();
         }
 
@@ -73,9 +74,6 @@ namespace SAP.Middleware.Connector
         /// </summary>
         private void Initialize()
         {
-            // The count is reset on every run of this method, including runs triggered by a
-            // configuration update.
-            this.ConnectionCount = 0;
             string paramValue;
 
             // WSPORT is required: a missing or empty value fails, and so does any value that does
@@ -315,7 +313,7 @@ namespace SAP.Middleware.Connector
             {
                                 
                 conn = new RfcConnection(server.TraceLevel);
-                IRfcIOStreamExtended stream = RfcChannelDriverFactory.CreateWithStream(server.Type, conn,
+                RfcAbstractChannelDriver stream = RfcChannelDriverFactory.CreateWithStream(server.Type, conn,
                     cbState.tcpClient, server.useTLS, server.certHandler, server.parameters);
 
                 // The connection is set up and marked busy before it is added to the list, so
@@ -506,8 +504,6 @@ namespace SAP.Middleware.Connector
                 try
                 {
                     base.UpdateConfigParameters(changedConfigParameters);
-                    // Re-reading the parameters resets ConnectionCount to zero even while
-                    // connections are still open.
                     Initialize();
 
                     if (RfcUtilities.IsTraceOn(traceLevelForUpdateChanges, RfcTracing.FUNCTION_BODY)) RfcTrace.EndApi(MethodInfo.GetCurrentMethod());

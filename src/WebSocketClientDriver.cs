@@ -473,9 +473,10 @@ namespace SAP.Middleware.Connector
             // The length is OR-ed into one byte, so the pong payload must be at most 125 bytes,
             // the limit for a control frame. A longer buffer would corrupt the header.
             channelDriver.WriteByte((byte) (0x80 | buffer.Length));
-            // This reuses the current mask instead of drawing a new one. HandlePong notes that the
-            // mask state is set while the ping frame is read.
+            // A client frame is masked with a fresh key, like every frame Write sends.
+            CreateNewMask();
             channelDriver.Write(wsh.currentMask, wsh.currentMask.Length);
+            wsh.MaskData(buffer, buffer.Length);
             channelDriver.Write(buffer, buffer.Length);
             channelDriver.WriteFlush();
         }

@@ -5,6 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Threading;
 using System.Reflection;
+using SAP.Middleware.Connector.CpicLib;
 
 namespace SAP.Middleware.Connector
 {

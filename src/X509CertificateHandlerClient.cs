@@ -3,6 +3,7 @@ using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using SAP.Middleware.Connector.CpicLib;
 
 namespace SAP.Middleware.Connector
 {

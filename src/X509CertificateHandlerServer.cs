@@ -26,7 +26,8 @@ namespace SAP.Middleware.Connector
             X509Store certStore = null;
             try
             {
-                certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                // Mono and .NET on Unix keep the usable "My" store per user
+                certStore = new X509Store(StoreName.My, Environment.OSVersion.Platform == PlatformID.Unix ? StoreLocation.CurrentUser : StoreLocation.LocalMachine);
                 certStore.Open(OpenFlags.ReadOnly);
 
                 X509Certificate2Collection availableCertificates = certStore.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, x509SubjectDN, true);
