@@ -251,7 +251,7 @@ namespace SAP.Middleware.Connector
                         // Any other exception, including a timeout without that inner exception,
                         // is rethrown unchanged.
                         if (lException.InnerException is SocketException
-                            && ((SocketException)lException.InnerException).SocketErrorCode == SocketError.TimedOut)
+                            && IsTimeout((SocketException)lException.InnerException))
                         {
                             // Cancellation is checked only after a timeout. A read that keeps
                             // receiving data returns normally even if the call has been cancelled.
@@ -308,7 +308,7 @@ namespace SAP.Middleware.Connector
                     catch (IOException lException)
                     {
                         if (lException.InnerException is SocketException
-                            && ((SocketException)lException.InnerException).SocketErrorCode == SocketError.TimedOut)
+                            && IsTimeout((SocketException)lException.InnerException))
                         {
                             if (this.control.cancelManager.IsCanceled())
                             {
@@ -328,6 +328,12 @@ namespace SAP.Middleware.Connector
             {
                 this.socketTimeoutCounter = 0;
             }
+        }
+
+        // Mono reports an expired receive timeout as WouldBlock
+        private static bool IsTimeout(SocketException e)
+        {
+            return e.SocketErrorCode == SocketError.TimedOut || e.SocketErrorCode == SocketError.WouldBlock;
         }
 
         /// <summary>

@@ -207,7 +207,9 @@ namespace SAP.Middleware.Connector
 
 					processingColumnMetadata = true;
 
-					if ((maskedColCount & 0x4000) != 0)
+					// 0x1000: the type name follows (CbRfcSerializer writes it for structures and
+					// scalar parameters); 0x4000: the type name and the column names follow
+					if ((maskedColCount & 0x5000) != 0)
 					{
 						return skipMetadataName ??= new SkipMetadataName(deserializer, this);
 					}

@@ -55,7 +55,7 @@ namespace SAP.Middleware.Connector
 			var ci = connection.CodepageConverter.GetBytes (
 				(connection.control.pcs == 1
 				 ? connection.control.communication_cp
-				 : 4103).ToString ());
+				 : 4103).ToString ("D4"));
 
 			byte b = 0x00;
 			int shift = 0x04;

@@ -74,11 +74,11 @@ namespace SAP.Middleware.Connector
         public override object GetValue(object component)
         {
             RfcDataType dataType = fieldMeta.DataType;
-            // Decimal types are read as objects rather than through GetValue, matching the String
-            // property type mapped for them.
+            // Decimal types are read as text, matching the String property type mapped for them
+            // and the decimal parsing in RfcStructureViewComparer.
             if (dataType == RfcDataType.BCD || dataType == RfcDataType.DECF16 || dataType == RfcDataType.DECF34)
             {
-                return ((IRfcDataContainer)((RfcStructureView) component).Row).GetObject(fieldMeta.Name);
+                return ((IRfcDataContainer)((RfcStructureView) component).Row).GetString(fieldMeta.Name);
             } else {
                 return ((IRfcDataContainer)((RfcStructureView)component).Row).GetValue(fieldMeta.Name);
             }

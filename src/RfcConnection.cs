@@ -1376,7 +1376,7 @@ namespace SAP.Middleware.Connector
                if (withSNCLogon)
                {
                   int sncQop = 8;
-                  Int32.TryParse(options["SNC_QOP"], out sncQop);
+                  Int32.TryParse(options.ContainsKey("SNC_QOP") ? options["SNC_QOP"] : null, out sncQop);
                   if (sncQop < 1 || sncQop > 9)
                   {
                      sncQop = 8;

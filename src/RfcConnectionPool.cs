@@ -213,7 +213,7 @@ namespace SAP.Middleware.Connector
                             // original error is rethrown.
                             if (forRepositoryCalls)
                             {
-                                string repoUser = destination.AllParameters["REPOSITORY_USER"];
+                                destination.AllParameters.TryGetValue("REPOSITORY_USER", out string repoUser);
                                 if (repoUser != null && repoUser.Length > 0)
                                     if (!repoUser.Equals(user))
                                         user = null;

@@ -138,7 +138,7 @@ namespace SAP.Middleware.Connector
             double d;
             // Infinity and NaN parse to themselves; a finite value beyond the double range does not
             // fit. Digits beyond the double's precision are rounded.
-            if (!Double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d) || (Double.IsInfinity(d) && s.IndexOf('E') >= 0))
+            if (!Double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d) || (Double.IsInfinity(d) && !s.EndsWith("Infinity")))
             {
                 throw new RfcTypeConversionException("Cannot convert " + TypeName(length) + " " + s + " into double");
             }

@@ -701,6 +701,7 @@ namespace SAP.Middleware.Connector {
                 // is fetched again or created from these parameters.
                 destination=FetchOrCreate(destination.Name, parameters);
               }
+              SetCertStore(destination); // as for configured destinations
             if(RfcUtilities.IsTraceOn(RfcTracing.EXTERNAL))
                 RfcTrace.EndApi(MethodBase.GetCurrentMethod(), destination.Name);
             return destination;

@@ -59,9 +59,9 @@ namespace SAP.Middleware.Connector
         {
             if (direction == RfcDirection.TABLES)
             {   // adding a table with structure elements or a structured table type is not allowed
-                // A TABLES parameter needs a named line type with TYPE1 nesting; otherwise the
-                // constructor throws.
-                if (typeMetadata.LineType.NestingType != RfcStructureNestingType.TYPE1 || typeMetadata.LineType.Name.Length == 0)
+                // A TABLES parameter needs a named line type without deep (TYPE2) nesting; flat
+                // (TYPE0) and structure-nested (TYPE1) line types are accepted.
+                if (typeMetadata.LineType.NestingType == RfcStructureNestingType.TYPE2 || typeMetadata.LineType.Name.Length == 0)
                 {
                     throw new RfcInvalidParameterException("Passed table metadata contains fields that are not allowed in a table parameter of a function module");
                 }

@@ -62,8 +62,8 @@ namespace SAP.Middleware.Connector
             catch (Exception e)
             {
                 // Win32Exception (program not found) or InvalidOperationException
-                connectString = "cannot start SAP GUI program " + program + " (set the environment variable "
-                    + SAPGUI_ENVIRONMENT_VARIABLE + " to the SAP GUI program): " + e.Message;
+                connectString = "cannot start SAP GUI program " + program + " (environment variable "
+                    + SAPGUI_ENVIRONMENT_VARIABLE + " names it): " + e.Message;
                 if (traceOn)
                 {
                     RfcTrace.WriteText(connectString);

@@ -812,8 +812,9 @@ namespace SAP.Middleware.Connector {
                     RfcServerContext serverCtx;
                     if (sessionId != null && TryGetValue(sessionId, out serverCtx)) {
                         // Only stateful sessions hold their connection open, so only they close it
-                        // and ask the server to register again.
-                        if (serverCtx.conn != null && serverCtx.Stateful) {
+                        // and ask the server to register again; a context reset on its own connection
+                        // (SYSTEM_RESET_RFC_SERVER) still has to answer there.
+                        if (serverCtx.conn != null && serverCtx.Stateful && !serverCtx.inSessionCleanup) {
                             RfcServer rfcServer = serverCtx.conn.RFCServer;
                             if (rfcServer != null) {
                                 rfcServer.CloseConnection(serverCtx.conn);

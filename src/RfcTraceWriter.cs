@@ -336,7 +336,7 @@ namespace SAP.Middleware.Connector
                     w.WriteLine(text);
                     w.Flush();
                 }
-                catch (IOException e)
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException)
                 {
                     System.Diagnostics.Trace.TraceError("Cannot write trace file: {0}", e.Message);
                 }
@@ -477,7 +477,7 @@ namespace SAP.Middleware.Connector
                     tracable.WriteTo(trace);
                     trace.writer.Flush();
                 }
-                catch (IOException e)
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException)
                 {
                     System.Diagnostics.Trace.TraceError("Cannot write trace file: {0}", e.Message);
                 }

@@ -174,7 +174,9 @@ namespace SAP.Middleware.Connector
             this.dataTable = dataTable;
 
             // Determine queue name (could be null)
-            queueName = stateTable[0].GetString("RESERV").Substring(45, 24).Trim();
+            // RESERV comes without its trailing blanks, so it is padded back to the queue's end.
+            string queue = stateTable[0].GetString("RESERV").PadRight(69).Substring(45, 24).Trim();
+            queueName = queue.Length == 0 ? null : queue;
             functions = new List<RfcFunction>();
 
             // Set 'reverse reference' from server context to transaction

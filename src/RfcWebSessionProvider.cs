@@ -112,10 +112,35 @@ namespace SAP.Middleware.Connector
 				OnRequestEnd();
 		}
 
+		/// <summary>
+		/// Server sessions of an RfcServer in the same application: their calls run on threads
+		/// without an HttpContext, so, like the built-in provider, the session is named after the
+		/// conversation of the server connection, and it stays alive until DestroySession.
+		/// </summary>
 		public string CreateSession()
 		{
-			throw new NotImplementedException(
-				"Not implemented by the default session provider for ASP Web application");
+			RfcServerContext serverContext = RfcSessionProvider.serverContext;
+			if (serverContext == null)
+				throw new RfcInvalidStateException("cannot create server session without server context");
+
+			if (RfcUtilities.IsTraceOn(RfcTracing.Locks))
+				RfcTrace.LockRequestEntry(MethodInfo.GetCurrentMethod(), this);
+			lock (this)
+			{
+				if (RfcUtilities.IsTraceOn(RfcTracing.Locks))
+					RfcTrace.BeginLockingEntry(MethodInfo.GetCurrentMethod(), this);
+				try
+				{
+					string rfcSessionID = serverContext.conn.ConversationID;
+					sessions[rfcSessionID] = null;
+					return rfcSessionID;
+				}
+				finally
+				{
+					if (RfcUtilities.IsTraceOn(RfcTracing.Locks))
+						RfcTrace.EndLockingEntry();
+				}
+			}
 		}
 
 		public void PassivateSession(string sessionID)

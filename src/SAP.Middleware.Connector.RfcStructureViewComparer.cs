@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 
 namespace SAP.Middleware.Connector
 {
@@ -89,8 +90,8 @@ namespace SAP.Middleware.Connector
                     {
                         // These types arrive as strings and are parsed with Decimal.Parse. For
                         // example, "12.50" sorts before "9.8" as text, but after it as decimals.
-                        xValue = Decimal.Parse((String)xValue);
-                        yValue = Decimal.Parse((String)yValue);
+                        xValue = Decimal.Parse((String)xValue, NumberStyles.Float);
+                        yValue = Decimal.Parse((String)yValue, NumberStyles.Float);
                         break;
                     }
             }

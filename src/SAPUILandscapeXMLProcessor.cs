@@ -230,6 +230,7 @@ namespace SAP.Middleware.Connector
           connectionParams[RfcConfigParameters.PoolSize] = SapLogonIniConfiguration.PoolSize;
           connectionParams[RfcConfigParameters.PeakConnectionsLimit] = SapLogonIniConfiguration.PeakConnectionsLimit;
           connectionParams[RfcConfigParameters.ConnectionIdleTimeout] = SapLogonIniConfiguration.ConnectionIdleTimeout;
+          connectionParams["POOL_IDLE_TIMEOUT"] = SapLogonIniConfiguration.PoolIdleTimeout;
           connectionParams[RfcConfigParameters.IdleCheckTime] = SapLogonIniConfiguration.IdleCheckTime;
           connectionParams[RfcConfigParameters.MaxPoolWaitTime] = SapLogonIniConfiguration.MaxPoolWaitTime;
           // custom part ends

@@ -238,9 +238,8 @@ namespace SAP.Middleware.Connector
 		}
 
 		/// <summary>
-		/// The idle timeout of the pool is kept and broadcast, but GetSystemEntries does not copy
-		/// it into newly loaded destinations, so after a file reload only earlier broadcasts carry
-		/// it.
+		/// The idle timeout of the pool is kept, broadcast and, like the other pool defaults,
+		/// copied into newly loaded destinations.
 		/// </summary>
 		public static string PoolIdleTimeout
 		{
@@ -597,6 +596,7 @@ namespace SAP.Middleware.Connector
 						systemParams["POOL_SIZE"] = poolSize;
 						systemParams["MAX_POOL_SIZE"] = peakConnectionsLimit;
 						systemParams["IDLE_TIMEOUT"] = connectionIdleTimeout;
+						systemParams["POOL_IDLE_TIMEOUT"] = poolIdleTimeout;
 						systemParams["IDLE_CHECK_TIME"] = idleCheckTime;
 						systemParams["MAX_POOL_WAIT_TIME"] = maxPoolWaitTime;
 

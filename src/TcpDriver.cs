@@ -93,6 +93,10 @@ namespace SAP.Middleware.Connector {
                     tcpSocket.Close();
                     throw new RfcCommunicationException("Received timeout during connect to " + host + ":" + port, RfcBaseException.NCO_ERROR_TIMEOUT);
                 }
+                if (!tcpSocket.Connected) { // e.g. refused
+                    tcpSocket.Close();
+                    throw new RfcCommunicationException("Connect to " + host + ":" + port + " failed", RfcBaseException.NCO_ERROR_UNSPECIFIED);
+                }
 #pragma warning disable CA2000 // Objects should not be double wrapped.
                 Stream stream = tcpSocket.GetStream();
                 // HTTP Proxy, if needed

@@ -249,7 +249,7 @@ namespace SAP.Middleware.Connector
 		}
 
 		/// <summary>
-		/// The ping payload is echoed back unmasked in the pong, as the protocol requires.
+		/// The ping payload is echoed back in the pong; a client driver masks it, as the protocol requires.
 		/// </summary>
 		internal void HandlePing(int payloadlength, bool isMasked)
 		{
@@ -397,7 +397,10 @@ namespace SAP.Middleware.Connector
 							throw new RfcCommunicationException(CPIC_CM.CM_OVERFLOW, "payload length " + payloadlength +
 								" exceeds buffer size " + (buffer == null ? 0 : buffer.Length), RfcBaseException.NCO_INVALID_PROTOCOL);
 						}
-						driver.channelDriver.Read(buffer, payloadlength);
+						if (driver.channelDriver.Read(buffer, payloadlength) != payloadlength)
+						{
+							throw new RfcCommunicationException(CPIC_CM.CM_OVERFLOW, "read: EndOfStream reached when trying to read payload", RfcBaseException.NCO_INVALID_PROTOCOL);
+						}
 						// Adds to the count instead of assigning it, so the caller must pass it in
 						// as zero.
 						bytes_read += payloadlength;

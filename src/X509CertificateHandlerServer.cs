@@ -30,14 +30,21 @@ namespace SAP.Middleware.Connector
                 certStore = new X509Store(StoreName.My, Environment.OSVersion.Platform == PlatformID.Unix ? StoreLocation.CurrentUser : StoreLocation.LocalMachine);
                 certStore.Open(OpenFlags.ReadOnly);
 
-                X509Certificate2Collection availableCertificates = certStore.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, x509SubjectDN, true);
+                // Only valid certificates count. Find's validOnly relies on X509Certificate2.Verify,
+                // which is false for every certificate under Mono; building the chain checks the same.
+                X509Certificate2Collection availableCertificates = new X509Certificate2Collection();
+                foreach (X509Certificate2 certificate in certStore.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, x509SubjectDN, false))
+                {
+                    if (new X509Chain().Build(certificate))
+                        availableCertificates.Add(certificate);
+                }
                 if (availableCertificates.Count >= 1 && !string.IsNullOrEmpty(x509IssuerDN))
                 {
-                    availableCertificates = availableCertificates.Find(X509FindType.FindByIssuerDistinguishedName, x509IssuerDN, true);
+                    availableCertificates = availableCertificates.Find(X509FindType.FindByIssuerDistinguishedName, x509IssuerDN, false);
                 }
                 if (availableCertificates.Count >= 1 && !string.IsNullOrEmpty(x509SerialNumber))
                 {
-                    availableCertificates = availableCertificates.Find(X509FindType.FindBySerialNumber, x509SerialNumber, true);
+                    availableCertificates = availableCertificates.Find(X509FindType.FindBySerialNumber, x509SerialNumber, false);
                 }
                 if (availableCertificates.Count != 1)
                 {

@@ -27,13 +27,15 @@
 //                 receiver drops 12 bytes at the start of any message beginning with D9 C6 C3.
 //   'E' end       server -> gateway: the server ended the conversation (stateless call done,
 //                 or answer to an 'E' from the gateway); only now is the registration idle again.
-//                 After sending 'E' the server ignores all frames until the next 'B'; the gateway
-//                 sends again, after the next 'B', client frames it had passed on after the
-//                 server's last end of message (they crossed the 'E').
+//                 Payload: the number n (decimal text) of client messages the server began to read
+//                 in this conversation. After sending 'E' the server ignores all frames until the
+//                 next 'B'. The gateway keeps the client's conversation: client messages after the
+//                 first n that it had passed on crossed the 'E' and go, with the client's next
+//                 ones, to the next idle registration (after its 'B'); if there are none and the
+//                 server did not answer the client's last message, the gateway sends 'E' to the
+//                 client.
 //                 gateway -> server or client: the partner of the conversation is gone.
 //                 client -> gateway: the client closes the conversation (then closes the socket).
-//                 On a server 'E' the gateway keeps the client's conversation and binds its next
-//                 message to an idle registration again.
 //   'P' / 'p'     ping from the gateway / pong; the library answers every 'P' with 'p' when the
 //                 keep-alive response is on.
 //   'L' group     client -> message server (the gateway stand-in's port): GROUP=<group>. Answer 'K'
@@ -101,6 +103,7 @@ namespace SAP.Middleware.Connector.CpicLib
         private bool peerClosed;
         private bool armed;
         private bool discarding;
+        private int messagesTaken;
 
         private long receivingTime, sendingTime;
         private ulong totalReceived, totalSent;
@@ -574,8 +577,10 @@ namespace SAP.Middleware.Connector.CpicLib
         {
             TcpClient c;
             bool inConversation;
+            string taken;
             lock (sync)
             {
+                taken = messagesTaken.ToString();
                 registered.Remove(this);
                 c = client;
                 client = null;
@@ -595,7 +600,7 @@ namespace SAP.Middleware.Connector.CpicLib
                 {
                     lock (writeLock)
                     {
-                        CpicFrame.Write(stream, CpicFrame.End, "");
+                        CpicFrame.Write(stream, CpicFrame.End, taken);
                     }
                 }
             }
@@ -670,6 +675,7 @@ namespace SAP.Middleware.Connector.CpicLib
                             conversationId = f.Text;
                             current = null;
                             atMessageStart = true;
+                            messagesTaken = 0;
                             return (int)CPIC_CM.CM_OK;
                         }
                     }
@@ -724,8 +730,10 @@ namespace SAP.Middleware.Connector.CpicLib
         internal int ReAccept()
         {
             bool ended;
+            string taken;
             lock (sync)
             {
+                taken = messagesTaken.ToString();
                 ended = conversationId.Length > 0;
                 if (ended)
                 {
@@ -745,7 +753,7 @@ namespace SAP.Middleware.Connector.CpicLib
                 {
                     lock (writeLock)
                     {
-                        CpicFrame.Write(stream, CpicFrame.End, "");
+                        CpicFrame.Write(stream, CpicFrame.End, taken);
                     }
                 }
                 catch (Exception)
@@ -839,6 +847,10 @@ namespace SAP.Middleware.Connector.CpicLib
             if (f.Type != CpicFrame.Data)
             {
                 return;
+            }
+            if (atMessageStart)
+            {
+                messagesTaken++;
             }
             current = f;
             currentPos = 0;
