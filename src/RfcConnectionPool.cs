@@ -330,6 +330,8 @@ namespace SAP.Middleware.Connector
                         throw;
                     }
                 }
+                if (initConn != null)
+                    initConn.Dispose();
                 RfcTrace.LogError("Failure to create pool for destination {0}", ex, RfcUtilities.RobustToString(destination));
                 if (haveTrace)
                     RfcTrace.EndApi(MethodBase.GetCurrentMethod(), ex);

@@ -40,10 +40,6 @@ namespace SAP.Middleware.Connector.Tests
                 // EBCDIC 0120 has it; column-based segments carry the code page as four digits.
                 Assert.Equal("aäé€", echo(p => { p["CODEPAGE"] = "0120"; p["SERIALIZATION_FORMAT"] = "columnbased"; }));
                 Assert.Throws<RfcInvalidCodepageException>(() => echo(p => p["CODEPAGE"] = "1234"));
-                // The failed pool leaves its first connection open until finalized, and the server's
-                // hard shutdown waits for a connection that never sent a request.
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
             }
         }
     }
