@@ -566,7 +566,7 @@ namespace SAP.Middleware.Connector
 		/// Runs one incoming call on this thread. It sets up the thread-static BACK context, counts
 		/// the call as active unless it is a transactional or background unit, checks
 		/// authorization, resolves the handler and invokes it. ABAP exceptions wrapped as inner
-		/// exceptions are logged and swallowed here. Every other failure is rethrown.
+		/// exceptions are logged and swallowed here outside a unit. Every other failure is rethrown.
 		/// </summary>
 		internal void Dispatch(RfcConnection conn)
 		{
@@ -682,9 +682,10 @@ namespace SAP.Middleware.Connector
 					RfcTrace.EndApi(MethodBase.GetCurrentMethod(), e);
 				}
 				// An ABAP exception raised by the handler reaches here wrapped as the inner
-				// exception of RfcServerApplicationException. It has already been answered to the
-				// partner, so it is only logged.
-				if (e.InnerException is RfcAbapException || e.InnerException is RfcAbapClassException)
+				// exception of RfcServerApplicationException. Outside a unit it has already been
+				// answered to the partner, so it is only logged; inside a unit it reaches the
+				// playback, which rolls the unit back.
+				if (!isTQBG && (e.InnerException is RfcAbapException || e.InnerException is RfcAbapClassException))
 				{
 					RfcTrace.LogError(e);
 				}

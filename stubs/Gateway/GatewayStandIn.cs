@@ -1,9 +1,11 @@
 // Stand-in for the gateway and the message server of an ABAP system, which are hosts these
 // machines lack. It listens on 127.0.0.1 and speaks the framing of the CPIC stand-in (described at
-// the top of stubs/CpicLib/CpicConnection.cs): it answers message server questions ('L', 'G'),
-// keeps the registrations of programs ('R'), pairs client conversations ('C') that name a
-// registered program (TPNAME) with it, and hands every other client conversation on to the
-// backend over its WebSocket RFC port (BackendRelay.cs).
+// the top of stubs/CpicLib/CpicConnection.cs): it answers message server questions ('L', 'G')
+// for its logon groups PUBLIC and SPACE, keeps the registrations of programs ('R'), pairs client
+// conversations ('C') that name a registered program (TPNAME) with it, and hands every other
+// client conversation on to the backend over its WebSocket RFC port (BackendRelay.cs). To a
+// registered program it plays the ABAP system that calls it: the client's conversation comes to
+// the program as from an ABAP caller (partner type 3).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -146,6 +148,17 @@ namespace SAP.Middleware.Connector.Gateway
             return d;
         }
 
+        /// <summary>
+        /// The logon groups of the stand-in's system are PUBLIC and SPACE; a question without a
+        /// group means all of them. An unknown group has no server, and the answer lists none.
+        /// </summary>
+        private static bool KnownGroup(string question)
+        {
+            string group;
+            Lines(question).TryGetValue("GROUP", out group);
+            return string.IsNullOrEmpty(group) || group == "PUBLIC" || group == "SPACE";
+        }
+
         private void Serve(TcpClient c)
         {
             Peer p = new Peer { Client = c, Stream = c.GetStream() };
@@ -159,11 +172,11 @@ namespace SAP.Middleware.Connector.Gateway
                 switch (f.Type)
                 {
                     case CpicFrame.LogonGroup:
-                        // the one application server of every group: this gateway's backend
-                        p.Send(CpicFrame.Ok, "AS_" + Port + " 127.0.0.1 " + Port + "\n");
+                        // the one application server of each known group: this gateway's backend
+                        p.Send(CpicFrame.Ok, KnownGroup(f.Text) ? "AS_" + Port + " 127.0.0.1 " + Port + "\n" : "");
                         break;
                     case CpicFrame.Gateways:
-                        p.Send(CpicFrame.Ok, "127.0.0.1 " + Port + "\n");
+                        p.Send(CpicFrame.Ok, KnownGroup(f.Text) ? "127.0.0.1 " + Port + "\n" : "");
                         break;
                     case CpicFrame.Register:
                         ServeRegistration(p, f);
@@ -329,7 +342,28 @@ namespace SAP.Middleware.Connector.Gateway
                     cl.Awaiting = true;
                 }
             }
+            AsAbapCaller(f.Payload);
             reg.Send(f.Type, f.Flags, f.Payload);
+        }
+
+        /// <summary>
+        /// To a registered program the stand-in is the ABAP system that calls it: the partner type
+        /// that the client announces (container 0x0011, "E" for an external program) becomes "3".
+        /// </summary>
+        private static void AsAbapCaller(byte[] data)
+        {
+            for (int i = 0; i + 7 <= data.Length; i++)
+            {
+                int n = data[i + 3];
+                if (data[i] == 0 && data[i + 1] == 0x11 && data[i + 2] == 0 && (n == 1 || n == 2) && i + 6 + n <= data.Length
+                    && data[i + 4 + n] == 0 && data[i + 5 + n] == 0x11)
+                {
+                    for (int j = i + 4; j < i + 4 + n; j++)
+                    {
+                        data[j] = data[j] == (byte)'E' ? (byte)'3' : data[j];
+                    }
+                }
+            }
         }
 
         #endregion

@@ -53,5 +53,28 @@ namespace SAP.Middleware.Connector.Tests
                 Assert.Equal(new[] { queue?.ToUpper(), queue?.ToUpper() }, spy.Queues);
             }
         }
+
+        [Fact]
+        public void AbapExceptionInsideAUnitRollsItBackAndReachesTheCaller()
+        {
+            using (BackendStandIn backend = BackendStandIn.Start(Loopback.FreePort()))
+            {
+                RfcDestination destination = BackendMetadataTests.Destination(backend);
+                RfcTID tid = destination.CreateTransactionID();
+                var transaction = new RfcTransaction(tid);
+                IRfcFunction post = destination.Repository.CreateFunction("Z_STANDIN_POST");
+                post.SetValue("DOCUMENT", "DOC1");
+                transaction.AddFunction(post);
+                IRfcFunction divide = destination.Repository.CreateFunction("Z_STANDIN_DIVIDE");
+                divide.SetValue("DIVIDEND", 7);
+                divide.SetValue("DIVISOR", 0);
+                transaction.AddFunction(divide);
+
+                var error = Assert.ThrowsAny<RfcBaseException>(() => transaction.Commit(destination));
+                Assert.Contains("DIVISION_BY_ZERO", error.ToString());
+                string t = tid.TID;
+                Assert.Equal(new[] { "CheckTransactionID " + t, "Z_STANDIN_POST " + t + " DOC1", "Rollback " + t }, backend.Log);
+            }
+        }
     }
 }

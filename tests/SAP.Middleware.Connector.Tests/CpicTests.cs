@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 using System.Threading;
 using SAP.Middleware.Connector.Gateway;
 using Xunit;
@@ -82,15 +80,16 @@ namespace SAP.Middleware.Connector.Tests
                 string nobody = Loopback.FreePort().ToString();
                 var none = Cpic(lb, p => { p["ASHOST"] = "127.0.0.1"; p["SYSNR"] = "00"; p["GWSERV"] = nobody; });
                 Assert.Throws<RfcCommunicationException>(() => none.Ping());
+                var noGroup = Cpic(lb, p => { p["MSHOST"] = "127.0.0.1"; p["MSSERV"] = gwPort; p["GROUP"] = "NO_SUCH_GROUP"; });
+                var error = Assert.Throws<RfcCommunicationException>(() => noGroup.Ping());
+                Assert.Contains("knows no application server of logon group NO_SUCH_GROUP", error.Message);
             }
         }
 
         [Fact]
-        public void RegisteredServerRunsRefusesNonAbapCallerAndLeavesTheGatewayOnShutdown()
+        public void RegisteredServerRunsTheHandlerForTheGatewaysCallerAndLeavesTheGatewayOnShutdown()
         {
-            var repository = Repository(out _);
-            string oldDirectory = RfcTrace.TraceDirectory;
-            string dir = Path.Combine(Path.GetTempPath(), "cpictrc" + Guid.NewGuid().ToString("N"));
+            var repository = Repository(out var metadata);
             using (var lb = new Loopback(repository, typeof(CpicTests)))
             using (var gw = GatewayStandIn.Start(0, lb.Port))
             {
@@ -101,33 +100,28 @@ namespace SAP.Middleware.Connector.Tests
                     { "GWSERV", gw.Port.ToString() },
                     { "PROGRAM_ID", "ZCPICTEST" },
                     { "REG_COUNT", "1" },
-                    { "TRACE", "1" },
                 }, new[] { typeof(CpicTests) }, repository);
                 try
                 {
-                    // the server logs the refusal of a partner into its trace
-                    RfcTrace.TraceDirectory = dir;
                     server.Start();
                     WaitFor(() => server.Monitor.State == RfcServerState.Running && gw.RegisteredPrograms.Contains("ZCPICTEST"));
 
-                    var dest = Cpic(lb, p => { p["ASHOST"] = "127.0.0.1"; p["SYSNR"] = "00"; p["GWSERV"] = gw.Port.ToString(); p["TPNAME"] = "ZCPICTEST"; });
-                    Assert.Throws<RfcCommunicationException>(() => dest.Ping());
-                    WaitFor(() => Directory.Exists(dir) && Directory.GetFiles(dir).Any(file =>
+                    Func<string, RfcDestination> program = tpname => Cpic(lb, p => { p["ASHOST"] = "127.0.0.1"; p["SYSNR"] = "00"; p["GWSERV"] = gw.Port.ToString(); p["TPNAME"] = tpname; });
+                    var dest = program("ZCPICTEST");
+                    foreach (int[] abc in new[] { new[] { 40, 2, 42 }, new[] { -5, 1000, 995 } })
                     {
-                        using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                        {
-                            return reader.ReadToEnd().Contains(typeof(RfcUnsupportedPartnerException).FullName + ": Non-ABAP RFC client");
-                        }
-                    }));
+                        var f = metadata.CreateFunction();
+                        f.SetValue("A", abc[0]);
+                        f.SetValue("B", abc[1]);
+                        f.Invoke(dest);
+                        Assert.Equal(abc[2], f.GetInt("C"));
+                    }
+                    var error = Assert.Throws<RfcCommunicationException>(() => program("ZNOBODY").Ping());
+                    Assert.Contains("program ZNOBODY is not registered", error.Message);
                 }
                 finally
                 {
                     server.Shutdown(true);
-                    RfcTrace.TraceDirectory = oldDirectory;
-                    if (Directory.Exists(dir))
-                    {
-                        Directory.Delete(dir, true);
-                    }
                 }
                 WaitFor(() => gw.RegisteredPrograms.Count == 0);
             }
