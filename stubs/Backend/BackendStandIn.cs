@@ -18,6 +18,9 @@ namespace Backend
         /// <summary>The release the library's own server announces; the interfaces below are those of this release.</summary>
         private const int Release = 720;
 
+        /// <summary>The system ID the stand-in gives of itself (SAP GUI attach, units it ships).</summary>
+        internal const string SystemId = "STB";
+
         private static readonly Dictionary<RfcServer, BackendStandIn> running = new Dictionary<RfcServer, BackendStandIn>();
 
         private readonly List<string> log = new List<string>();
@@ -31,7 +34,10 @@ namespace Backend
 
         public RfcServer Server { get; private set; }
 
-        private BackendStandIn(int port, bool withoutMetadataGet)
+        /// <summary>Where each record line is written as it is made, if anywhere.</summary>
+        internal System.IO.TextWriter Echo;
+
+        internal BackendStandIn(int port, bool withoutMetadataGet)
         {
             Port = port;
             WithoutMetadataGet = withoutMetadataGet;
@@ -95,6 +101,7 @@ namespace Backend
         internal void Record(string entry)
         {
             lock (log) log.Add(entry);
+            Echo?.WriteLine(entry);
         }
 
         internal static BackendStandIn Of(RfcServerContext ctx)
@@ -146,6 +153,9 @@ namespace Backend
                 (RfcFunctionMetadata)library("CreateDdifFieldinfoGetMetadata", new object[] { Release }),
                 ((IRfcFunction)library("CreateSeoGetClifRemote", null)).Metadata,
                 (RfcFunctionMetadata)typeof(RfcDestination).GetField("fmApiCreateTID", flags).GetValue(null),
+                (RfcFunctionMetadata)typeof(RfcConnection).GetField("systemPrepareAttachGuiMetadata", flags).GetValue(null),
+                (RfcFunctionMetadata)typeof(RfcConnection).GetField("systemFinishAttachGuiMetadata", flags).GetValue(null),
+                new RfcFunctionMetadata("SYSTEM_INVISIBLE_GUI"),
             };
             if (!WithoutMetadataGet)
             {

@@ -1,5 +1,5 @@
-// Stand-in for the ABAP backend (a host these machines lack): API_CREATE_TID and the stand-in's own
-// functions, each computing its results from its inputs.
+// Stand-in for the ABAP backend (a host these machines lack): API_CREATE_TID, the functions of SAP GUI
+// attach and the stand-in's own functions, each computing its results from its inputs.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -22,6 +22,36 @@ namespace Backend
             tid.SetValue("ARFCPID", (Process.GetCurrentProcess().Id & 0xFFFF).ToString("X4"));
             tid.SetValue("ARFCTIME", ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString("X8"));
             tid.SetValue("ARFCTIDCNT", (Interlocked.Increment(ref tidCounter) & 0xFFFF).ToString("X4"));
+        }
+
+        /// <summary>
+        /// Prepares SAP GUI attach to the caller's session: a start command for the stand-in's own
+        /// host and port, its system ID and an ID of the GUI for the session.
+        /// </summary>
+        [RfcServerFunction(Name = "SYSTEM_PREPARE_ATTACH_GUI")]
+        private static void PrepareAttachGui(RfcServerContext ctx, IRfcFunction function)
+        {
+            BackendStandIn standIn = BackendStandIn.Of(ctx);
+            string guiId = Guid.NewGuid().ToString("N").ToUpperInvariant();
+            function.SetValue("START_GUI_COMMAND", "/H/127.0.0.1/S/" + standIn.Port);
+            function.SetValue("SYSTEM_ID", BackendStandIn.SystemId);
+            function.SetValue("SYSTEM_NR", 0);
+            function.SetValue("SAPGUI_ID", guiId);
+            standIn.Record("SYSTEM_PREPARE_ATTACH_GUI " + guiId + " GUI=" + function.GetInt("GUI") + " DEBUG=" + function.GetInt("DEBUG"));
+        }
+
+        /// <summary>Takes the GUI's connect string, or the message why it did not start.</summary>
+        [RfcServerFunction(Name = "SYSTEM_FINISH_ATTACH_GUI")]
+        private static void FinishAttachGui(RfcServerContext ctx, IRfcFunction function)
+        {
+            BackendStandIn.Of(ctx).Record("SYSTEM_FINISH_ATTACH_GUI " + function.GetString("SAPGUI_ID") + " CONNECTSTRING=" + function.GetString("CONNECTSTRING")
+                + " MESSAGE=" + function.GetString("MESSAGE"));
+        }
+
+        [RfcServerFunction(Name = "SYSTEM_INVISIBLE_GUI")]
+        private static void InvisibleGui(RfcServerContext ctx, IRfcFunction function)
+        {
+            BackendStandIn.Of(ctx).Record("SYSTEM_INVISIBLE_GUI");
         }
 
         [RfcServerFunction(Name = "Z_STANDIN_SCALARS")]

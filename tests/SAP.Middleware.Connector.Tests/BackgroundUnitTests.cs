@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
+using Backend;
 using Xunit;
 
 namespace SAP.Middleware.Connector.Tests
 {
     /// <summary>
-    /// bgRFC units played back by a server of this library. The library has no client side that
-    /// sends a unit, so the test plays the backend: it records the calls with RfcTransaction's DATA
-    /// writer and ships them as BGRFC_DEST_SHIP.
+    /// bgRFC units played back by a server of this library, shipped as BGRFC_DEST_SHIP by the backend
+    /// stand-in, which plays the ABAP system's side of a unit.
     /// </summary>
     public class BackgroundUnitTests
     {
@@ -20,7 +19,7 @@ namespace SAP.Middleware.Connector.Tests
         {
             internal bool Done;
             public bool CheckUnitID(RfcServerContextInfo ctx, RfcUnitID uid) { log.Add("Check"); return !Done; }
-            public void Commit(RfcServerContextInfo ctx, RfcUnitID uid) { log.Add("Commit"); }
+            public void Commit(RfcServerContextInfo ctx, RfcUnitID uid) { log.Add("Commit"); Done = true; }
             public void Rollback(RfcServerContextInfo ctx, RfcUnitID uid) { log.Add("Rollback"); }
             public void ConfirmUnitID(RfcServerContextInfo ctx, RfcUnitID uid) { log.Add("Confirm " + uid); }
             public RfcUnitState GetUnitState(RfcServerContextInfo ctx, RfcUnitID uid) { log.Add("State"); return RfcUnitState.IN_PROCESS; }
@@ -40,6 +39,12 @@ namespace SAP.Middleware.Connector.Tests
             if (failSecond) throw new Exception("second failed");
         }
 
+        [RfcServerFunction(Name = "Z_STANDIN_POST")]
+        private static void Post(RfcServerContext ctx, IRfcFunction f)
+        {
+            log.Add("Z_STANDIN_POST " + f.GetString("DOCUMENT"));
+        }
+
         [Fact]
         public void UnitRunsEachCallOnceAndIsConfirmed()
         {
@@ -55,7 +60,7 @@ namespace SAP.Middleware.Connector.Tests
         }
 
         [Fact]
-        public void FailingCallRollsBackAndServerWithoutHandlerRefuses()
+        public void FailingCallRollsBack()
         {
             failSecond = true;
             try
@@ -69,18 +74,36 @@ namespace SAP.Middleware.Connector.Tests
             {
                 failSecond = false;
             }
-
-            var refused = Ship(null, new RfcUnitID(RfcUnitType.TRANSACTIONAL));
-            Assert.IsType<RfcAbapMessageException>(refused);
-            Assert.StartsWith("UnitIDHandler is not set on RfcServer", refused.Message);
-            Assert.Empty(log);
         }
 
+        /// <summary>
+        /// The backend's ship command against a server of one's own whose metadata comes from the
+        /// backend: the unit runs once, and a server without a unit handler refuses it.
+        /// </summary>
         [Fact]
-        public void UnitAlreadyDoneIsNotExecutedAgain()
+        public void BackendShipsPostingsOnceAndServerWithoutHandlerRefuses()
         {
-            Assert.Null(Ship(new UnitHandler { Done = true }, new RfcUnitID(RfcUnitType.TRANSACTIONAL)));
-            Assert.Equal(new[] { "Check" }, log);
+            using (BackendStandIn backend = BackendStandIn.Start(Loopback.FreePort()))
+            {
+                string repositoryDestination = BackendMetadataTests.Destination(backend).Name;
+                using (var lb = new Loopback(p => p["REPOSITORY_DESTINATION"] = repositoryDestination, null, typeof(BackgroundUnitTests)))
+                {
+                    log.Clear();
+                    lb.Server.UnitIDHandler = new UnitHandler();
+                    var unit = new RfcUnitID(RfcUnitType.TRANSACTIONAL);
+                    string id = unit.Uuid.ToString("N").ToUpperInvariant();
+                    Assert.Equal("unit " + id + " shipped", UnitSender.ShipPostings("127.0.0.1", lb.Port, unit, new string[0], new[] { "D-1", "D-2" }));
+                    Assert.Equal("unit " + id + " shipped", UnitSender.ShipPostings("127.0.0.1", lb.Port, unit, new string[0], new[] { "D-1", "D-2" }));
+                    Assert.Equal(new[] { "Check", "Z_STANDIN_POST D-1", "Z_STANDIN_POST D-2", "Commit", "Check" }, log);
+
+                    log.Clear();
+                    lb.Server.UnitIDHandler = null;
+                    string refused = UnitSender.ShipPostings("127.0.0.1", lb.Port, new RfcUnitID(RfcUnitType.QUEUED), new[] { "Q1" }, new[] { "D-3" });
+                    Assert.StartsWith("unit ", refused);
+                    Assert.Contains(" failed: UnitIDHandler is not set on RfcServer", refused);
+                    Assert.Empty(log);
+                }
+            }
         }
 
         /// <summary>
@@ -116,32 +139,9 @@ namespace SAP.Middleware.Connector.Tests
                 t.Append(300);
                 for (int i = 0; i < 300; i++) t[i].SetValue("C", Guid.NewGuid().ToString("N"));
 
-                var ship = new RfcFunction(RfcBackgroundUnit.fmBGRfcDestShip);
-                ship.SetValue("UNIT_ID", unit.Uuid.ToString("N"));
-                ship.SetValue("UNIT_KIND", (int)unit.UnitType);
-                var attributes = ship.GetStructure("UNIT_ATTRIBUTES");
-                attributes.SetValue("USER", "ALICE");
-                attributes.SetValue("SENDING_DATE", "20240131");
-                attributes.SetValue("SENDING_TIME", "101112");
-                var queues = ship.GetTable("QUEUE_NAMES");
-                queues.Append(2);
-                queues[0].SetValue(0, "Q1");
-                queues[1].SetValue(0, "Q2");
-
-                RfcConnection conn = dest.GetClient(false);
                 try
                 {
-                    Record(conn, (RfcTable)ship.GetTable("DATA"), a, b);
-                }
-                finally
-                {
-                    conn.IOStream = null;
-                    conn.Release();
-                }
-
-                try
-                {
-                    ship.Invoke(dest);
+                    UnitSender.Ship(dest, unit, "ALICE", new DateTime(2024, 1, 31, 10, 11, 12), new[] { "Q1", "Q2" }, a, b);
                 }
                 catch (Exception e)
                 {
@@ -149,25 +149,6 @@ namespace SAP.Middleware.Connector.Tests
                 }
                 after?.Invoke(dest);
                 return null;
-            }
-        }
-
-        /// <summary>
-        /// Writes the calls into <paramref name="data"/> the way RfcTransaction fills ARFC_DEST_SHIP's
-        /// DATA table (one ARFCLUWCNT per call), through its private writer state.
-        /// </summary>
-        private static void Record(RfcConnection conn, RfcTable data, params IRfcFunction[] calls)
-        {
-            const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
-            var transaction = new RfcTransaction(new RfcTID());
-            var state = new RfcFunction(RfcTransaction.fmARfcDestShip).GetTable("STATE");
-            typeof(RfcTransaction).GetField("dataTable", field).SetValue(transaction, data);
-            for (int i = 0; i < calls.Length; i++)
-            {
-                state.Append();
-                state.CurrentRow.SetValue(5, (i + 1).ToString("D8")); // ARFCLUWCNT
-                typeof(RfcTransaction).GetField("stateRow", field).SetValue(transaction, state.CurrentRow);
-                ((RfcFunction)calls[i]).RfcSerialize(conn, transaction, RFCID.NotUsed);
             }
         }
     }
