@@ -40,7 +40,8 @@
 //                 keep-alive response is on.
 //   'L' group     client -> message server (the gateway stand-in's port): GROUP=<group>. Answer 'K'
 //                 with one application server a line, "<name> <host> <gateway service>", the
-//                 chosen one first; the client then connects to that gateway with 'C'.
+//                 chosen one first (none for a group the message server does not know); the client
+//                 then connects to that gateway with 'C'.
 //   'G' gateways  server -> message server: GROUP=<group> (may be empty). Answer 'K' with one
 //                 gateway a line, "<host> <service> [<snc name>]".
 // A message server connection carries one question and one answer, then the client closes it.
