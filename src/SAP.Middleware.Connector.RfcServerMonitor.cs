@@ -127,8 +127,9 @@ namespace SAP.Middleware.Connector
             {
                 RfcTrace.LockRequestEntry(MethodBase.GetCurrentMethod(), server.mutex);
             }
-            // Connections are enumerated under server.mutex. The returned list is detached, so
-            // callers can iterate it without holding that lock.
+            // The connections are enumerated under the lock of the server's connection list
+            // (RfcServer.GetConnectionsData). The returned list is detached, so callers can
+            // iterate it without holding any lock.
             lock (server.mutex)
             {
                 if (RfcUtilities.IsTraceOn(RfcTracing.HIGH))
@@ -137,19 +138,8 @@ namespace SAP.Middleware.Connector
                 }
                 try
                 {
-                    // The capacity is only a sizing hint. The actual count comes from
-                    // server.Connections.
-                    List<RfcConnectionData> result = new List<RfcConnectionData>(server.ConnectionsCount);
-                    foreach (RfcConnection conn in server.Connections)
-                    {
-                        RfcConnectionData data = new RfcConnectionData();
-                        conn.FillConnectionData(data);
-                        // The group is always the server name, overriding anything
-                        // FillConnectionData set.
-                        data.group = server.Name;
-                        result.Add(data);
-                    }
-                    return result;
+                    // The capacity is only a sizing hint; the group of each entry is the server name.
+                    return server.GetConnectionsData(new List<RfcConnectionData>(server.ConnectionsCount));
                 }
                 finally
                 {
