@@ -1409,6 +1409,7 @@ namespace SAP.Middleware.Connector
 
 							if (strLenUInt16 == 0xFFFF) // larger values
 							{
+								dataLen &= 0x3FFF;  // clear bits
 								if ((deserializer.bytesToSkip = deserializer.decompressor.SkipBytes(4)) > 0) return null;
 							}
 						}
@@ -1823,7 +1824,7 @@ namespace SAP.Middleware.Connector
 						{
 							if (compMode2 == 'H')
 							{
-								bitExtractorLong = new CbRfcUtils.BitExtractorLong(deserializer, 17);
+								bitExtractorLong ??= new CbRfcUtils.BitExtractorLong(deserializer, 17);
 								while (valuesCount > 0)
 								{
 									if (!bitExtractorLong.TryFetchNext(out long val)) return false;
