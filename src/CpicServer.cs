@@ -161,6 +161,10 @@ namespace SAP.Middleware.Connector {
                     // against the server while it shuts down. DeactivateRestartTimer also stops
                     // the update timer.
                     DeactivateRestartTimer();
+                    if (logonGroupCheckTimer != null) {
+                        logonGroupCheckTimer.Dispose();
+                        logonGroupCheckTimer = null;
+                    }
 
                     // Repeated or invalid shutdown requests are ignored and only traced.
                     if (state == RfcServerState.Stopping || state == RfcServerState.Stopped || state == RfcServerState.Invalid) {
@@ -473,6 +477,7 @@ namespace SAP.Middleware.Connector {
                             // A CPIC timeout on a logon-group server drops that gateway from
                             // regGateways so it is no longer balanced, and the server is reported
                             // as HA_Broken.
+                            lock (sender.mutex) {
                             if (rcEx != null && rcEx.CpicErrorCode == CPIC_CM.CM_TIMEOUT_ERROR && sender.regGateways != null) {
                                 sender.regGateways.RemoveAll(entry => conn.gwhost.Equals(entry.host) && conn.gwserv.Equals(entry.service));
                                 if (sender.State != RfcServerState.HA_Broken) {
@@ -480,6 +485,7 @@ namespace SAP.Middleware.Connector {
                                         sender.state, RfcServerState.HA_Broken));
                                     sender.state = RfcServerState.HA_Broken;
                                 }
+                            }
                             }
 
                             sender.RaiseRfcServerErrorEvent(new RfcServerErrorEventArgs(conn.RFCServerContext, e));
@@ -797,9 +803,9 @@ namespace SAP.Middleware.Connector {
                     // registration failure or surplus it could not remove, so the flag reflects
                     // only this pass.
                     updateConnectionsRequired = false;   /* to be set to true in case of failure */
-                    // Connections are added or removed only in Running. In HA_Broken or any other
+                    // Connections are added or removed only in Running or HA_Broken. In any other
                     // state this pass changes nothing and leaves the flag false.
-                    if (state == RfcServerState.Running) {
+                    if (state == RfcServerState.Running || state == RfcServerState.HA_Broken) {
 
                         // Without a logon group all connections form one pool; otherwise each
                         // registered gateway is balanced separately against its own counts.
@@ -960,6 +966,7 @@ namespace SAP.Middleware.Connector {
                     }
                     else {
                         conn.Close();
+                        gwConns.Remove(conn);
                         connections.Remove(conn);
                         connCount++;
                     }
@@ -1199,7 +1206,7 @@ namespace SAP.Middleware.Connector {
                     }
 
                     // A successful check returns an HA_Broken server to Running.
-                    if (state != RfcServerState.Running) {
+                    if (state == RfcServerState.HA_Broken) {
                         RaiseRfcServerStateChangedEvent(new RfcServerStateChangedEventArgs(state, RfcServerState.Running));
                         state = RfcServerState.Running;
                     }
