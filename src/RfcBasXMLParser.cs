@@ -101,6 +101,8 @@ namespace SAP.Middleware.Connector
             : this(traceLevel, compressed)
         {
             this.function = function;
+            this.heapObjects = new Dictionary<string, IRfcDataContainer>(11);
+            this.references = new Dictionary<string, List<Reference>>(11);
             this.parserMode = isRequest ? Mode.FUNCTION_REQUEST : Mode.FUNCTION_RESPONSE;
         }
 
