@@ -199,7 +199,7 @@ namespace SAP.Middleware.Connector
                         TimeZoneInfo Z = TimeZoneInfo.Local;
                         return Z.IsDaylightSavingTime(DateTime.Now) ? Z.DaylightName : Z.StandardName;
                     }
-                case "SY-TZONE": return Convert.ToString(TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).Seconds);
+                case "SY-TZONE": return Convert.ToString((int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalSeconds);
                 case "SY-LANGU": return RfcUtilities.GetSAPLanguage(CultureInfo.CurrentCulture.TwoLetterISOLanguageName);
                 case "SY-HOST": return System.Net.Dns.GetHostName();
                 case "SY-OPSYS": return Environment.OSVersion.VersionString;
@@ -595,11 +595,11 @@ namespace SAP.Middleware.Connector
                         case RfcDataType.NUM:
                             {
                                 String s = conn.ReadRfcString(length);
-                                // NUM values shorter than NucLength are padded on the right with
-                                // '0'. For example, "12" with NucLength 4 becomes "1200".
+                                // NUM values shorter than NucLength are padded on the left with
+                                // '0'. For example, "12" with NucLength 4 becomes "0012".
                                 if (s.Length < metadata.NucLength)
                                 {
-                                    s = s.PadRight(metadata.NucLength, '0');
+                                    s = s.PadLeft(metadata.NucLength, '0');
                                 }
                                 SetValue(s);
                             }
