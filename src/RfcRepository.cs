@@ -298,6 +298,7 @@ namespace SAP.Middleware.Connector
                         RfcTrace.BeginLockingEntry(MethodInfo.GetCurrentMethod(), mutex);
                     }
 
+                    bool skipConnRelease = connection != null;
                     try
                     {
 
@@ -305,6 +306,18 @@ namespace SAP.Middleware.Connector
                     }
                     finally
                     {
+                        if (!skipConnRelease && connection != null)
+                        {
+                            try
+                            {
+                                connection.Release();
+                            }
+                            catch (Exception e)
+                            {
+                                RfcTrace.LogError("error when releasing connection {0} used by repository {1}", e, new object[] { connection.ToString(), ToString() });
+                            }
+                            connection = null;
+                        }
                         if (RfcUtilities.IsTraceOn(RfcTracing.TRACE_REPOSITORY))
                         {
                             RfcTrace.EndLockingEntry();
@@ -1310,6 +1323,7 @@ namespace SAP.Middleware.Connector
                     RfcTrace.BeginApi(this, MethodInfo.GetCurrentMethod(), name);
                 }
 
+                bool skipConnRelease = connection != null;
                 try
                 {
                     bool found = false;
@@ -1357,6 +1371,18 @@ namespace SAP.Middleware.Connector
                 }
                 finally
                 {
+                    if (!skipConnRelease && connection != null)
+                    {
+                        try
+                        {
+                            connection.Release();
+                        }
+                        catch (Exception e)
+                        {
+                            RfcTrace.LogError("error when releasing connection {0} used by repository {1}", e, new object[] { connection.ToString(), ToString() });
+                        }
+                        connection = null;
+                    }
                     if (RfcUtilities.IsTraceOn(RfcTracing.TRACE_REPOSITORY))
                     {
                         RfcTrace.EndLockingEntry();
@@ -3860,12 +3886,16 @@ namespace SAP.Middleware.Connector
         private RfcFunctionMetadata LookupFunctionMetadataClassic(String name)
         {
             // RFC_GET_FUNCTION_INTERFACE
-            RfcFunction get_function_interface = CreateRfcGetFunctionInterface(partnerReleaseNumber, unicodeEnabled);
+            RfcFunction get_function_interface = CreateRfcGetFunctionInterface(partnerReleaseNumber, true);
             get_function_interface.SetValue(0, name); // "FUNCNAME"
 
             if (unicodeEnabled)
             {
                 get_function_interface.SetValue(1, 'X'); // "NONE_UNICODE_LENGTH"
+            }
+            else
+            {
+                get_function_interface.SetParameterActive("NONE_UNICODE_LENGTH", false);
             }
 
             try

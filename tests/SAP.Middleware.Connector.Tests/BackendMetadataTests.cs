@@ -52,7 +52,11 @@ namespace SAP.Middleware.Connector.Tests
         {
             using (BackendStandIn backend = BackendStandIn.Start(Loopback.FreePort(), withoutMetadataGet))
             {
-                RfcRepository repository = Destination(backend).Repository;
+                RfcDestination destination = Destination(backend);
+                RfcRepository repository = destination.Repository;
+                // The probe for RFC_METADATA_GET and the existence check hand their connection back.
+                Assert.NotEqual(withoutMetadataGet, repository.UseRoundtripOptimization);
+                Assert.Equal(0, destination.Monitor.UsedConnectionCount);
                 RfcCustomRepository own = backend.Repository;
 
                 RfcTableMetadata items = repository.GetTableMetadata("ZSTANDIN_ITEMS");
@@ -77,6 +81,9 @@ namespace SAP.Middleware.Connector.Tests
 
                 RfcInvalidStateException unknown = Assert.Throws<RfcInvalidStateException>(() => repository.GetFunctionMetadata("Z_STANDIN_NOTHING"));
                 Assert.Contains("Z_STANDIN_NOTHING", unknown.Message);
+                Assert.True(repository.CheckFunctionExists("Z_STANDIN_LIMIT"));
+                Assert.False(repository.CheckFunctionExists("Z_STANDIN_NOTHING"));
+                Assert.Equal(0, destination.Monitor.UsedConnectionCount);
             }
         }
     }
