@@ -42,6 +42,8 @@ namespace SAP.Middleware.Connector
 
             // The lookup is repeated under the lock, so only one thread creates the repository for
             // a given sysID.
+            lock (repositories)
+            {
             if (repositories.TryGetValue(sysID, out reference) == false)
             {
                 lock (repositories)
@@ -54,10 +56,11 @@ namespace SAP.Middleware.Connector
                         }
 
                         // The creating destination goes to the constructor instead of
-                        // AddDestination. The counter stays at zero here; only later GetRepository
-                        // calls for this sysID increment it.
+                        // AddDestination. The counter is incremented for the creator as well, like
+                        // later GetRepository calls for this sysID.
                         repository = new RfcRepository(sysID, destination);
                         reference = new CounterReference<RfcRepository>(repository);
+                        reference.Get();
                         
                         repositories.Add(sysID, reference);
                     }
@@ -73,6 +76,7 @@ namespace SAP.Middleware.Connector
             {
                 repository = reference.Get();
                 repository.AddDestination(destination);
+            }
             }
 
             return repository;
