@@ -12,8 +12,8 @@ namespace SAP.Middleware.Connector
     internal abstract class RfcScalarMetadata : IRfcTypeMetadata
     {
         /// <summary>
-        /// Shared by every caller and never evicted. It is a plain Dictionary with no locking, so
-        /// concurrent first lookups may race while creating entries.
+        /// Shared by every caller and never evicted. It is a plain Dictionary, so every access
+        /// locks on it.
         /// </summary>
         private static readonly Dictionary<string, RfcScalarMetadata> metadataCache = new Dictionary<string, RfcScalarMetadata>();
 
@@ -100,13 +100,15 @@ namespace SAP.Middleware.Connector
                     break;
             }
             RfcScalarMetadata metadata;
-            metadataCache.TryGetValue(key, out metadata);
-            if (metadata == null)
+            lock (metadataCache)
             {
-                // Check-then-insert. Under a race the last writer wins, but each instance is built
-                // from the same key values.
-                metadata = CreateScalarMetadata(dataType, nucLength, ucLength, decimals);
-                metadataCache[key] = metadata;
+                metadataCache.TryGetValue(key, out metadata);
+                if (metadata == null)
+                {
+                    // Check-then-insert under the cache lock, so each key is built once.
+                    metadata = CreateScalarMetadata(dataType, nucLength, ucLength, decimals);
+                    metadataCache[key] = metadata;
+                }
             }
             return metadata;
         }
