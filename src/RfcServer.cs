@@ -265,6 +265,7 @@ namespace SAP.Middleware.Connector
 			parameters = new RfcConfigParameters(server.Parameters);
 			connectionCount = server.connectionCount;
 			maxConnectionCount = server.maxConnectionCount;
+			restartTimeout = server.restartTimeout;
 			connections = new List<RfcConnection>(connectionCount);
 			defaultMethodInfo = server.defaultMethodInfo;
 			tidHandler = server.tidHandler;
@@ -639,7 +640,10 @@ namespace SAP.Middleware.Connector
 						// default handler that is an instance method, because
 						// RegisterStaticServerFunction returns null for those without caching
 						// anything.
-						serverFunction = staticServerFunctions[functionName];
+						lock (serverFunctionInfos)
+						{
+							serverFunction = staticServerFunctions[functionName];
+						}
 					}
 					else
 					{
