@@ -96,7 +96,7 @@ namespace SAP.Middleware.Connector
                 }
 
                 // retVal.ToString() is evaluated only when tracing is on.
-                if (isTraceOn) RfcTrace.EndApi(MethodInfo.GetCurrentMethod(), retVal.ToString());
+                if (isTraceOn) RfcTrace.EndApi(MethodInfo.GetCurrentMethod(), retVal == null ? "null" : retVal.ToString());
                 
                 return retVal;
             }
