@@ -29,7 +29,7 @@ namespace SAP.Middleware.Connector
         {
             // first try to get conversation ID
             // if this fails use managed thread ID
-            string retVal = serverContext == null || String.IsNullOrEmpty(serverContext.SessionID)
+            string retVal = serverContext == null || serverContext.conn == null || String.IsNullOrEmpty(serverContext.conn.ConversationID)
                                 ? Thread.CurrentThread.ManagedThreadId.ToString()
                                 : serverContext.conn.ConversationID;
 
