@@ -49,8 +49,8 @@ namespace SAP.Middleware.Connector
         }
 
         /// <summary>
-        /// Dispose(bool) ignores its flag, so the finalizer does the same reset and release as an
-        /// explicit Dispose.
+        /// Dispose(bool) acts only when its flag is set, so the finalizer leaves the connection
+        /// untouched.
         /// </summary>
         ~RfcSessionState()
         {
@@ -94,7 +94,7 @@ namespace SAP.Middleware.Connector
             {
                 // The fields are cleared at the end, so a repeated Dispose finds conn null and
                 // does nothing.
-                if (conn != null && conn.IsValid)
+                if (disposing && conn != null && conn.IsValid)
                 {
                     // stop tracking the attach
                     conn.control.sessionId = null;
