@@ -202,7 +202,7 @@ namespace SAP.Middleware.Connector
 				if (index >= structLength)
 				{
 					elementValues[n] = null;
-					FireValueSetEvent(index);
+					FireValueSetEvent(n);
 					continue;
 				}
 
@@ -283,7 +283,7 @@ namespace SAP.Middleware.Connector
 				}
 	
 				// Throw corresponding field value set events
-				FireValueSetEvent(index);
+				FireValueSetEvent(n);
 			}
 		}
 
