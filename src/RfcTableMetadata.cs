@@ -200,7 +200,7 @@ namespace SAP.Middleware.Connector
 
         /// <summary>
         /// Only a structure replacement for the current line type takes effect; other calls do
-        /// nothing. Elements and the name map still point at the old line type's lists.
+        /// nothing. Elements and the name map then point at the new line type's lists.
         /// </summary>
         internal override void ExchangeType(IRfcTypeMetadata tmdOld, IRfcTypeMetadata tmdNew)
         {
@@ -209,6 +209,8 @@ namespace SAP.Middleware.Connector
             if (smdNew != null && lineType == smdOld)
             {
                 lineType = smdNew;
+                Elements = lineType.Elements;
+                NameToIndexMap = lineType.NameToIndexMap;
             }
         }
 
