@@ -189,9 +189,8 @@ namespace SAP.Middleware.Connector
 
     void ICancelAddNew.CancelNew(int itemIndex)
     {
-      // The row must be removed from the table before the base call drops the view that points to
-      // it.
-      table.rows.Remove(this[itemIndex].Row);
+      // The base call drops the view only when it is the pending new item, through RemoveItem,
+      // which takes its row out of the table too.
       base.CancelNew(itemIndex);
     }
 

@@ -102,6 +102,13 @@ namespace SAP.Middleware.Connector.Tests
             Assert.Equal(4, table.RowCount);
             ((ICancelAddNew)view).CancelNew(view.IndexOf(added));
             Assert.Equal(3, table.RowCount);
+            // A row already committed by EndNew stays in the table and in the view.
+            added = (IRfcStructureView)view.AddNew();
+            ((ICancelAddNew)view).EndNew(view.IndexOf(added));
+            ((ICancelAddNew)view).CancelNew(view.IndexOf(added));
+            Assert.Equal(4, table.RowCount);
+            Assert.Equal(4, view.Count);
+            view.RemoveAt(3);
             view.RemoveAt(0);
             Assert.Equal("AC", table[0].GetString("NAME") + table[1].GetString("NAME"));
         }
