@@ -985,7 +985,7 @@ namespace SAP.Middleware.Connector
                     var n = Char.ToUpper((char)(first % 96 + 32));
                     if (n != ' ') {
                         d = MapLanguageISOToSAP(new String(new char[]{ m, n }));
-                        return Convert.ToString((d != '\0') ? (char)((m - 32) * 96 + (n - 32) + 44032) : d);
+                        return Convert.ToString((d != '\0') ? d : (char)((m - 32) * 96 + (n - 32) + 44032));
                     }
                 }
                 return null;
