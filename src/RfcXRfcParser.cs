@@ -535,7 +535,7 @@ namespace SAP.Middleware.Connector
                             }
                             else
                             {
-                                UnescapeTag(buffer, tokenPtr, tokenPtr + tagNameEnd - 1);
+                                UnescapeTag(buffer, tokenPtr, tagNameEnd);
                             }
                         }
                         else
