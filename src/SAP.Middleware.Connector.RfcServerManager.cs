@@ -564,7 +564,10 @@ namespace SAP.Middleware.Connector
                     newServer.UpdateConfigParameters(parameters);
                     // This replaces the old entry, so later lookups return the new instance. The
                     // caller's old reference stays invalidated.
-                    servers[newServer.Name] = newServer;
+                    lock (servers)
+                    {
+                        servers[newServer.Name] = newServer;
+                    }
                     // Only servers that were starting, running or broken are started again.
                     // Stopped servers stay stopped.
                     if (oldState == RfcServerState.Starting || oldState == RfcServerState.Running
