@@ -19,8 +19,8 @@ namespace SAP.Middleware.Connector
     // Queue for the xmlFiles - used for including other xml files and iterating through the whole parsing.
     private static readonly List<string> uniqueFileNames = new List<string>();
     /// <summary>
-    /// These collections are static and never cleared here, so files and entries from an earlier
-    /// load stay known to later calls.
+    /// These collections are static and are cleared at the start of each load, so entries from an
+    /// earlier load do not carry over to later calls.
     /// </summary>
     private static readonly Queue<XmlDocument> xmlFiles = new Queue<XmlDocument>();
 
@@ -81,6 +81,12 @@ namespace SAP.Middleware.Connector
 
         // the root location of the sapuilandscape.xml file, used to resolve relative locations.
         rootLocation = xmlLocations[0];
+
+        uniqueFileNames.Clear();
+        xmlFiles.Clear();
+        services.Clear();
+        messageServers.Clear();
+        routers.Clear();
 
         // Add each document to the internal processing queue - they may load new documents, this will take care of it.
         for (int index = 0; index < xmlLocations.Length; index++)
@@ -379,9 +385,13 @@ namespace SAP.Middleware.Connector
           RfcTrace.WriteText("Using {0}", xmlLocation);
         }
         xmlLocation2 = Path.Combine(path, "SAPUILandscapeGlobal.xml");
-        // These two paths are used without checking that the files exist; a missing one makes the
-        // later Load throw.
-        if (RfcUtilities.IsTraceOn(RfcTracing.Config))
+        // The main file path is used without checking that the file exists; a missing one makes the
+        // later Load throw. The global file is used only if it exists.
+        if (!File.Exists(xmlLocation2))
+        {
+          xmlLocation2 = null;
+        }
+        else if (RfcUtilities.IsTraceOn(RfcTracing.Config))
         {
           RfcTrace.WriteText("Using {0}", xmlLocation2);
         }
