@@ -437,9 +437,10 @@ namespace SAP.Middleware.Connector
             {
                 try
                 {
-                    if (bufferedByte < 0)
+                    if (bufferedByte < 0 && (switchStream != null || tcpSocket.Available > 0))
                     {
-                        switchStream.Blocking = false;
+                        if (switchStream != null)
+                            switchStream.Blocking = false;
                         int value;
                         try
                         {
@@ -447,7 +448,8 @@ namespace SAP.Middleware.Connector
                         }
                         finally
                         {
-                            switchStream.Blocking = true;
+                            if (switchStream != null)
+                                switchStream.Blocking = true;
                         }
                         if (value >= 0)
                         {
