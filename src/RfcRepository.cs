@@ -327,10 +327,10 @@ namespace SAP.Middleware.Connector
             }
             set
             {
-                var nRfcGrfcMetadataGet = value ? RfcMetadataGetStatus.SwitchedOn : RfcMetadataGetStatus.SwitchedOff;
-                if (nRfcGrfcMetadataGet != rfcMetadataGetStatus)
+                var newStatus = value ? RfcMetadataGetStatus.SwitchedOn : RfcMetadataGetStatus.SwitchedOff;
+                if (newStatus != rfcMetadataGetStatus)
                 {
-                    rfcMetadataGetStatus = nRfcGrfcMetadataGet;
+                    rfcMetadataGetStatus = newStatus;
                     if (RfcTrace.DefaultTraceLevel != 0)
                     {
                         RfcTrace.WriteText("------ Use of {0} switched {2} for {1} ------", RFC_METADATA_GET_NAME, ToString(), value ? "on" : "off");
