@@ -71,7 +71,7 @@ namespace SAP.Middleware.Connector.Tests
             }
         }
 
-        /// <summary>A configuration update must not reset the count of open connections (F6).</summary>
+        /// <summary>A configuration update must not reset the count of open connections.</summary>
         [Fact]
         public void ConnectionLimitHoldsAfterConfigurationUpdate()
         {
@@ -122,7 +122,7 @@ namespace SAP.Middleware.Connector.Tests
             public void OnCallEnd(RfcPassport passport, Guid connectionID, string serverName, string functionName, string methodName, RfcCallStatistics statistics) { }
         }
 
-        /// <summary>Register and unregister of a passport handler exclude each other (F8).</summary>
+        /// <summary>Register and unregister of a passport handler exclude each other.</summary>
         [Fact]
         public void PassportUnregisterWaitsWhileRegisterHoldsItsLock()
         {
@@ -152,7 +152,7 @@ namespace SAP.Middleware.Connector.Tests
         }
 
         /// <summary>
-        /// F10. Over a WebSocket driver the count is ignored and the end of stream is thrown below, so this
+        /// Over a WebSocket driver the count is ignored and the end of stream is thrown below, so this
         /// takes the buffered driver over a plain TcpDriver, where a refill reads exactly what it asks for.
         /// </summary>
         [Fact]
@@ -220,7 +220,7 @@ namespace SAP.Middleware.Connector.Tests
             return repository;
         }
 
-        /// <summary>An attribute inside a skipped field does not end the skipping (F11).</summary>
+        /// <summary>An attribute inside a skipped field does not end the skipping.</summary>
         [Fact]
         public void BasXmlResponseSkipsUnknownFieldWithAttribute()
         {
