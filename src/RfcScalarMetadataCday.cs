@@ -35,11 +35,11 @@ namespace SAP.Middleware.Connector
             }
             // Only exactly five characters pass: two digits, a dash at index 2, two digits. "3-15"
             // or "03/15" fail here.
-            bool flag = value.Length == 5;
+            bool flag = value.Length == STRING_LEN;
             if (flag)
             {
                 int index = 0;
-                while ((index < 5) && flag)
+                while ((index < STRING_LEN) && flag)
                 {
                     flag = index == 2 ? value[index] == '-' : char.IsDigit(value[index]);
                     index++;
@@ -51,27 +51,27 @@ namespace SAP.Middleware.Connector
             }
             try
             {
-                short num3 = short.Parse(value.Substring(0, 2));
-                if ((num3 < 1) || (num3 > 12))
+                short month = short.Parse(value.Substring(0, 2));
+                if ((month < 1) || (month > 12))
                 {
-                    throw new RfcTypeConversionException("illegal month: " + num3);
+                    throw new RfcTypeConversionException("illegal month: " + month);
                 }
-                short num4 = 0;
+                short dayOfYear = 0;
                 // Adds up the lengths of all earlier months, so "03-15" gives daysOfMonths[0] +
                 // daysOfMonths[1] + 15.
-                for (int i = 0; i < (num3 - 1); i++)
+                for (int i = 0; i < (month - 1); i++)
                 {
-                    num4 = (short)(num4 + daysOfMonths[i]);
+                    dayOfYear = (short)(dayOfYear + daysOfMonths[i]);
                 }
-                short num5 = short.Parse(value.Substring(3));
+                short day = short.Parse(value.Substring(3));
                 // The day is checked against that month's length from daysOfMonths, so "02-30" is
                 // rejected while any day up to the table entry is accepted.
-                if ((num5 < 1) || (num5 > daysOfMonths[num3 - 1]))
+                if ((day < 1) || (day > daysOfMonths[month - 1]))
                 {
-                    throw new RfcTypeConversionException("illegal day for month " + num3 + ": " + num5);
+                    throw new RfcTypeConversionException("illegal day for month " + month + ": " + day);
                 }
-                num4 = (short)(num4 + num5);
-                currentValue = num4;
+                dayOfYear = (short)(dayOfYear + day);
+                currentValue = dayOfYear;
             }
             catch (Exception exception)
             {
@@ -88,39 +88,38 @@ namespace SAP.Middleware.Connector
             // Works with a zero-based offset so that the day 1 maps to the first day of the first
             // month.
             short num = (short)(((short)value) - 1);
-            int row = 0;
-            int column = 1;
+            int day = 0;
+            int month = 1;
             for (int i = 0; i < daysOfMonths.Length; i++)
             {
-                // The loop subtracts whole months until the remainder fits. Here row is the day in
-                // the month and column is the month, so 32 gives column 2 and row 1, printed as
-                // "02-01".
+                // The loop subtracts whole months until the remainder fits, so 32 gives month 2 and
+                // day 1, printed as "02-01".
                 if (num < daysOfMonths[i])
                 {
-                    row = num + 1;
+                    day = num + 1;
                     break;
                 }
                 num = (short)(num - daysOfMonths[i]);
-                column++;
+                month++;
             }
-            // A row still at 0 means the loop ran past the last month (or the value was below 1),
+            // A day still at 0 means the loop ran past the last month (or the value was below 1),
             // so the stored number has no MM-DD form.
-            if (row <= 0)
+            if (day <= 0)
             {
                 throw new RfcTypeConversionException("cannot convert internal representation (short)" + num + " into CDAY");
             }
-            StringBuilder builder = new StringBuilder(5);
-            if (column < 10)
+            StringBuilder builder = new StringBuilder(STRING_LEN);
+            if (month < 10)
             {
                 builder.Append('0');
             }
-            builder.Append(column.ToString());
+            builder.Append(month.ToString());
             builder.Append('-');
-            if (row < 10)
+            if (day < 10)
             {
                 builder.Append('0');
             }
-            builder.Append(row.ToString());
+            builder.Append(day.ToString());
             return builder.ToString();
         }
     }
