@@ -312,7 +312,7 @@ namespace SAP.Middleware.Connector
         {
             // Splits on ';'. Tokens with no '=' or with '=' first are ignored. TIME_STAMP needs at
             // least 14 leading digits in yyyyMMddHHmmss form; otherwise Substring or Parse throws.
-            string[] tokens = info.Split(COLON_SEPARATOR);
+            string[] tokens = info.Split(SEMICOLON_SEPARATOR);
             foreach (string token in tokens)
             {
                 int i = token.IndexOf('=');
@@ -336,7 +336,7 @@ namespace SAP.Middleware.Connector
         // Converting call stack to a human readable string, from the encoding the back end system uses.
         // Refer to the online help for a documentation of the encoding.
 
-        private static readonly char[] COLON_SEPARATOR = { ';' };
+        private static readonly char[] SEMICOLON_SEPARATOR = { ';' };
         private static readonly char[] COMMA_SEPARATOR = { ',' };
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace SAP.Middleware.Connector
 
                 // Entries are separated by ';'. Inside an entry, tokens are separated by ',' and
                 // each has the form "X=value" with a one-character key. Empty pieces are dropped.
-                string[] stackEntries = callStackAbap.Split(COLON_SEPARATOR, StringSplitOptions.RemoveEmptyEntries);
+                string[] stackEntries = callStackAbap.Split(SEMICOLON_SEPARATOR, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string stackEntry in stackEntries)
                 {
                     int tokenCount = 0;

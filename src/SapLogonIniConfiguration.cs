@@ -461,16 +461,16 @@ namespace SAP.Middleware.Connector
 
 				if (!String.IsNullOrEmpty(xmlPath))
 				{
-					int lastForwardSlash = xmlPath.LastIndexOf('\\');
+					int lastBackslash = xmlPath.LastIndexOf('\\');
 
 					// The backslash must be neither the first nor the last character, so that both
 					// a folder and a file name remain. Only a file named exactly SapLogonTree.xml
 					// is accepted; the comparison is case-sensitive.
-					if (lastForwardSlash > 0 && lastForwardSlash < xmlPath.Length - 1)
+					if (lastBackslash > 0 && lastBackslash < xmlPath.Length - 1)
 					{
 						//if file is SapLogonTree.xml -> saplogon.ini is in same dir.
-						if(xmlPath.Substring(lastForwardSlash+1).Equals("SapLogonTree.xml"))
-							filePath = xmlPath.Substring(0, lastForwardSlash + 1) + "saplogon.ini";
+						if(xmlPath.Substring(lastBackslash+1).Equals("SapLogonTree.xml"))
+							filePath = xmlPath.Substring(0, lastBackslash + 1) + "saplogon.ini";
 					}
 				}
 			}
@@ -642,11 +642,11 @@ namespace SAP.Middleware.Connector
 					if (watcher != null)
 						return;
 
-					int lastForwardSlash = iniFileName.LastIndexOf('\\');
+					int lastBackslash = iniFileName.LastIndexOf('\\');
 					// With a directory part present, the watcher filters on the literal name
 					// saplogon.ini; a file found under another name in that directory would not be
 					// watched. With no backslash, the current directory is watched instead.
-					watcher = lastForwardSlash > 0 ? new FileSystemWatcher(iniFileName.Substring(0, lastForwardSlash), "saplogon.ini") : new FileSystemWatcher(".", iniFileName);
+					watcher = lastBackslash > 0 ? new FileSystemWatcher(iniFileName.Substring(0, lastBackslash), "saplogon.ini") : new FileSystemWatcher(".", iniFileName);
 					watcher.IncludeSubdirectories = false;
 					// Only last-write changes are reported. Renames or replacing the file by a
 					// move do not trigger a reload.
