@@ -291,12 +291,12 @@ namespace SAP.Middleware.Connector
             StringBuilder sb = new StringBuilder(6);
             // Each field is written as two decimal digits, so the hour must be below 100 for the
             // result to stay numeric.
-            sb.Append((char)((ULONG)((l >> 12)) / 10 + '0'));
-            sb.Append((char)((ULONG)((l >> 12)) % 10 + '0'));
-            sb.Append((char)((ULONG)((l >> 6 & 0x3F)) / 10 + '0'));
-            sb.Append((char)((ULONG)((l >> 6 & 0x3F)) % 10 + '0'));
-            sb.Append((char)((ULONG)((l & 0x3F)) / 10 + '0'));
-            sb.Append((char)((ULONG)((l & 0x3F)) % 10 + '0'));
+            sb.Append((char)((l >> 12) / 10 + '0'));
+            sb.Append((char)((l >> 12) % 10 + '0'));
+            sb.Append((char)((l >> 6 & 0x3F) / 10 + '0'));
+            sb.Append((char)((l >> 6 & 0x3F) % 10 + '0'));
+            sb.Append((char)((l & 0x3F) / 10 + '0'));
+            sb.Append((char)((l & 0x3F) % 10 + '0'));
             return sb.ToString();
         }
         internal static string LongToDate(long l, short minValue)

@@ -342,16 +342,14 @@ namespace SAP.Middleware.Connector
                     string[] interfaces = parser.ReadStringArray();
                     for (int i = 0; i < interfaces.Length; i++)
                     {
-                        string implementedInterface = interfaces[i];
-                        AddImplementedInterface(implementedInterface);
+                        AddImplementedInterface(interfaces[i]);
                     }
                     break;
                 case JSON_SUPER_CLASSES:
                     string[] superClasses = parser.ReadStringArray();
                     for (int i = 0; i < superClasses.Length; i++)
                     {
-                        string superClass = superClasses[i];
-                        AddParentClass(superClass);
+                        AddParentClass(superClasses[i]);
                     }
                     break;
                 case JSON_ATTRIBUTES:

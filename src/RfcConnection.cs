@@ -2978,9 +2978,9 @@ namespace SAP.Middleware.Connector
          uniheader.charSize = 2;
          uniheader.ignoreConvErr = (byte)(control.ignoreConvErr == 0 ? 0 : 1);
          uniheader.enginetype = (byte)9;
-         uniheaderV3Buffer[uniheaderV3BufferIndex++] = (byte)uniheader.ignoreConvErr;
-         uniheaderV3Buffer[uniheaderV3BufferIndex++] = (byte)uniheader.enginetype;
-         uniheaderV3Buffer[uniheaderV3BufferIndex++] = (byte)uniheader.charSize;
+         uniheaderV3Buffer[uniheaderV3BufferIndex++] = uniheader.ignoreConvErr;
+         uniheaderV3Buffer[uniheaderV3BufferIndex++] = uniheader.enginetype;
+         uniheaderV3Buffer[uniheaderV3BufferIndex++] = uniheader.charSize;
          byte[] substBytes = System.Text.Encoding.UTF32.GetBytes(control.substituteSymbol.ToString());
          if (BitConverter.IsLittleEndian)
          {

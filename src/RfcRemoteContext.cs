@@ -111,7 +111,7 @@ namespace SAP.Middleware.Connector
         {
             // Formats as 14 digits, yyyyMMddHHmmss. If no timestamp was set, the default DateTime
             // gives "00010101000000".
-            get { DateTime dt = failureTimestamp; return string.Format("{0:yyyyMMddHHmmss}", dt); }
+            get { return string.Format("{0:yyyyMMddHHmmss}", failureTimestamp); }
         }
 
 

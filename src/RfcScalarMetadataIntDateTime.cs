@@ -38,7 +38,7 @@ namespace SAP.Middleware.Connector
                 throw new RfcInvalidStateException(GetType().Name + " cannot be based on internal representation " + maxValue.GetType().Name);
             // maxValue is the largest stored value accepted. Stored values are offset by one, so 0
             // is free to mean "initial".
-            this.maxValue = (Int64)Convert.ToInt64(maxValue);
+            this.maxValue = Convert.ToInt64(maxValue);
         }
 
         public override int NucLength

@@ -148,15 +148,14 @@ namespace SAP.Middleware.Connector
 				{
 					if (singletonInstance != null && singletonInstance.ConfigurationChanged != null)
 					{
-						RfcConfigParameters pChanged;
 						RfcConfigurationEventArgs eChanged = new RfcConfigurationEventArgs(RfcConfigParameters.EventType.CHANGED);
 						// The stored parameter objects are changed in place, so subscribers
 						// receive the same instance the provider keeps, not a copy.
 						foreach (RfcConfigParameters pOriginal in destinations.Values)
 						{
 							pOriginal[parameter] = value;
-							eChanged.changedParameters = pChanged = pOriginal;
-							singletonInstance.ConfigurationChanged(pChanged["NAME"], eChanged);
+							eChanged.changedParameters = pOriginal;
+							singletonInstance.ConfigurationChanged(pOriginal["NAME"], eChanged);
 						}
 					}
 				}
