@@ -2970,7 +2970,7 @@ namespace SAP.Middleware.Connector
          this.WriteRfcInt( RFCID.Protocol, proto );
 
          RFC_UNICODE_HEADER uniheader = new RFC_UNICODE_HEADER();
-         byte[] uniheaderV3Buffer = new byte[11];           // 4+1+1+1+4
+         byte[] uniheaderV3Buffer = new byte[RFC_UNICODE_HEADER.Size];
          uniheader.codepage = RfcNumberConverter.SAPCodepageToSAP_INT4( 4103 );
          byte[] bytes = BitConverter.GetBytes(uniheader.codepage);
          int uniheaderV3BufferIndex = bytes.Length;

@@ -12,7 +12,7 @@ namespace SAP.Middleware.Connector {
     /// </summary>
     internal class TcpDriver : RfcAbstractChannelDriver, IRfcTracable {
         // Flag used to convey that all TLS protocol versions should be accepted.
-        internal const SslProtocols allowAllTLSProtocolVersions = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12 | (SslProtocols)12288; // TLS 1.3
+        internal const SslProtocols allowAllTLSProtocolVersions = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12 | SslProtocols.Tls13;
         private const int SOCKET_CANCEL_CHECK_TIMEOUT = 500;
         private readonly RfcControl control;
 
