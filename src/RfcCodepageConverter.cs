@@ -138,8 +138,8 @@ namespace SAP.Middleware.Connector
             bool useSAP = false;
             // Step 1 - Check well-known exceptions which are not supported by SAP
             // or where Unicode is as good or even better than SAP codepage
-            if (sapCP != 4102 &&        // UTF-16LE
-                sapCP != 4103 &&        // UTF-16BE
+            if (sapCP != 4102 &&        // UTF-16BE
+                sapCP != 4103 &&        // UTF-16LE
                 sapCP != 4110)          // UTF-8
             {
                 // Step 2 - Only continue if useSAPCodepages is set

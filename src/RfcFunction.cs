@@ -420,13 +420,13 @@ namespace SAP.Middleware.Connector
                 // content; lower values are traced as one value after "=".
                 if (mdp.DataType >= RfcDataType.STRUCTURE)
                 {
-                    string slash = eye + "      " + mdp.Name;
+                    string prefix = eye + "      " + mdp.Name;
                     switch (mdp.DataType)
                     {
 
                         case RfcDataType.STRUCTURE:
                             writer.WriteLine(':');
-                            ((IRfcType)parameters[p].GetStructure(true)).WriteTrace(writer, slash);
+                            ((IRfcType)parameters[p].GetStructure(true)).WriteTrace(writer, prefix);
                             break;
 
                         case RfcDataType.TABLE:
@@ -438,7 +438,7 @@ namespace SAP.Middleware.Connector
                                 writer.Write(": ");
                                 writer.Write(table.RowCount);
                                 writer.WriteLine((table.RowCount == 1) ? " row" : " rows");
-                                ((IRfcType)table).WriteTrace(writer, slash);
+                                ((IRfcType)table).WriteTrace(writer, prefix);
                             }
                             else
                             {
@@ -448,7 +448,7 @@ namespace SAP.Middleware.Connector
 
                         case RfcDataType.CLASS:
                             writer.WriteLine(':');
-                            ((IRfcType)parameters[p].GetAbapObject(true)).WriteTrace(writer, slash);
+                            ((IRfcType)parameters[p].GetAbapObject(true)).WriteTrace(writer, prefix);
                             break;
 
                         default:

@@ -1599,10 +1599,10 @@ namespace SAP.Middleware.Connector
 				transaction.Playback();
 				ctx.SetStateful(true);
 			}
-			catch (RfcServerApplicationException myOwn)
+			catch (RfcServerApplicationException appException)
 			{
-				ctx.rfcServer.RaiseRfcServerApplicationErrorEvent(new RfcServerErrorEventArgs(ctx, myOwn));
-				throw ((RfcServerApplicationException)myOwn).InnerException; // rethrow the inner exception to be sent to backend via standard calling mechanism
+				ctx.rfcServer.RaiseRfcServerApplicationErrorEvent(new RfcServerErrorEventArgs(ctx, appException));
+				throw appException.InnerException; // rethrow the inner exception to be sent to backend via standard calling mechanism
 			}
 			catch (Exception e)
 			{

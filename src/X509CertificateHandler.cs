@@ -7,7 +7,7 @@ namespace SAP.Middleware.Connector
     class X509CertificateHandler
     {
         private readonly X509Certificate2Collection certs;
-        private X509Store moveX509Store;
+        private X509Store certStore;
         private readonly RemoteCertificateValidationCallback remoteCertificateValidationCallback;
         private readonly LocalCertificateSelectionCallback localCertificateSelectionCallback;
 
@@ -20,13 +20,13 @@ namespace SAP.Middleware.Connector
             }
             else
             {
-                moveX509Store = RfcDestinationManager.GetCertStore();
-                if (moveX509Store == null)
+                certStore = RfcDestinationManager.GetCertStore();
+                if (certStore == null)
                 {
                     throw new RfcCommunicationException(CPIC_CM.CM_PARAMETER_ERROR,
                         "Cert store is not initialized, check trace.", RfcBaseException.NCO_ERROR_MISSING_PARAMETER);
                 }
-                certs = moveX509Store.Certificates;
+                certs = certStore.Certificates;
                 remoteCertificateValidationCallback = ValidateServerCertificate;
             }
             localCertificateSelectionCallback = SelectLocalCertificate;
@@ -34,9 +34,9 @@ namespace SAP.Middleware.Connector
 
         ~X509CertificateHandler()
         {
-            if (moveX509Store != null && moveX509Store != RfcDestinationManager.GetCertStore())
+            if (certStore != null && certStore != RfcDestinationManager.GetCertStore())
             {
-                moveX509Store.Close();
+                certStore.Close();
             }
         }
 

@@ -10,7 +10,7 @@ using Xunit;
 namespace SAP.Middleware.Connector.Tests
 {
     /// <summary>
-    /// Slips of the first commit: the server's connection limit across a configuration update, passport
+    /// Slips in the server's connection limit across a configuration update, passport
     /// handler registration, the buffered channel driver, and attributes inside skipped basXML content.
     /// </summary>
     public class SlipTests
