@@ -179,7 +179,7 @@ namespace SAP.Middleware.Connector
             ignoreConvErr = 1;
             substituteSymbol = '#';
 
-            protocol = 3595;
+            protocol = RFCHEADER.RFCPROT_MAX;
             // Starts as confirmed, so a new connection has no pending transaction.
             transactionConfirmed = true;
             delta = true;

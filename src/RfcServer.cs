@@ -1528,8 +1528,8 @@ namespace SAP.Middleware.Connector
 		{
 			var rfcsi = func.GetStructure("RFCSI_EXPORT");
 			rfcsi.SetValue("RFCCHARTYP", 4103.ToString("D4"));
-			rfcsi.SetValue("RFCINTTYP", SAPConnectorInfo.IntegerFormat == 1 ? "LE" : "BE");
-			rfcsi.SetValue("RFCFLOTYP", SAPConnectorInfo.FloatFormat == 1 ? "IEE" : "370");
+			rfcsi.SetValue("RFCINTTYP", SAPConnectorInfo.IntegerFormat == (byte)SYSINT_FORMAT.SYSINT_LITTLE_ENDIAN ? "LE" : "BE");
+			rfcsi.SetValue("RFCFLOTYP", SAPConnectorInfo.FloatFormat == (byte)SYSFLOAT_FORMAT.SYSFLOAT_IEEE ? "IEE" : "370");
 			rfcsi.SetValue("RFCHOST", SAP.Middleware.Connector.SAPConnectorInfo.Host);
 			rfcsi.SetValue("RFCSAPRL", SAP.Middleware.Connector.SAPConnectorInfo.SAPRelease);
 			rfcsi.SetValue("RFCKERNRL", SAP.Middleware.Connector.SAPConnectorInfo.KernelRelease);
@@ -1667,7 +1667,7 @@ namespace SAP.Middleware.Connector
 			{
 				ctx.bgUnit = new RfcBackgroundUnit(ctx, (RfcFunction)func);
 				ctx.bgUnit.Playback();
-				func.SetValue("SERVER_STATE", 22202);
+				func.SetValue("SERVER_STATE", (int)RfcUnitState.COMMITTED);
 				ctx.SetStateful(false);
 			}
 			catch (Exception e)

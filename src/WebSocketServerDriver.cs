@@ -17,8 +17,8 @@ namespace SAP.Middleware.Connector
 		private const uint DEFAULT_PING_PERIOD = 300;
 		private const uint DEFAULT_PONG_TIMEOUT = 60;
 
-		private static uint defaultPingPeriod = 300;
-		private static uint defaultPongTimeout = 60;
+		private static uint defaultPingPeriod = DEFAULT_PING_PERIOD;
+		private static uint defaultPongTimeout = DEFAULT_PONG_TIMEOUT;
 
 		private bool sentPing;
 		private bool receivedPong;
@@ -98,7 +98,7 @@ namespace SAP.Middleware.Connector
 			set
 			{
 				// Zero is not a valid default and is replaced by 300 seconds.
-				defaultPingPeriod = value > 0 ? value : 300;
+				defaultPingPeriod = value > 0 ? value : DEFAULT_PING_PERIOD;
 			}
 		}
 
@@ -111,7 +111,7 @@ namespace SAP.Middleware.Connector
 			set
 			{
 				// Zero is not a valid default and is replaced by 60 seconds.
-				defaultPongTimeout = value > 0 ? value : 60;
+				defaultPongTimeout = value > 0 ? value : DEFAULT_PONG_TIMEOUT;
 			}
 		}
 
@@ -398,7 +398,7 @@ namespace SAP.Middleware.Connector
 			// cannot match the same line again.
 			lines[wsh.currentHeaderIndex] = null;
 
-			if (!wsh.CheckHeaderFieldMatches(lines, 6, "Host: "))
+			if (!wsh.CheckHeaderFieldMatches(lines, WebSocketHelper.HEADER_HOST.Length, WebSocketHelper.HEADER_HOST))
 			{
 				SendHTTPFailureResponse(400, "Bad Request");
 
@@ -408,7 +408,7 @@ namespace SAP.Middleware.Connector
 			// logged and never rejects the request.
 			if (RfcUtilities.IsTraceOn(RfcTracing.EVENT))
 			{
-				string host = lines[wsh.currentHeaderIndex].Substring(6);
+				string host = lines[wsh.currentHeaderIndex].Substring(WebSocketHelper.HEADER_HOST.Length);
 
 				string hostName = Dns.GetHostName();
 
@@ -460,16 +460,14 @@ namespace SAP.Middleware.Connector
 
 			lines[wsh.currentHeaderIndex] = null;
 
-			// The number 19 is the length of "Sec-WebSocket-Key: ", so the key starts right after
-			// the header name.
-			if (!wsh.CheckHeaderFieldMatches(lines, 19, "Sec-WebSocket-Key: "))
+			if (!wsh.CheckHeaderFieldMatches(lines, WebSocketHelper.HEADER_SEC_WEBSOCKET_KEY.Length, WebSocketHelper.HEADER_SEC_WEBSOCKET_KEY))
 			{
 				SendHTTPFailureResponse(426, "Upgrade Required");
 
 				throw new RfcCommunicationException("Handshake failed: request does not contain Sec-WebSocket-Key value: " + request, RfcBaseException.NCO_INVALID_PROTOCOL);
 			}
 			// receivedSecWebSocketKey must not be trimmed because base64 strings may end with "="
-			receivedSecWebSocketKey = WebSocketHelper.GenerateSecWebSocketKey(lines[wsh.currentHeaderIndex].Substring(19));
+			receivedSecWebSocketKey = WebSocketHelper.GenerateSecWebSocketKey(lines[wsh.currentHeaderIndex].Substring(WebSocketHelper.HEADER_SEC_WEBSOCKET_KEY.Length));
 
 			// The passport header is optional. A value that fails to parse is traced and ignored,
 			// and the handshake still succeeds.
