@@ -15,7 +15,7 @@ namespace SAP.Middleware.Connector
 		{
 			// Segment buffer has a fixed capacity and never grows; callers must flush before it
 			// fills, so Write splits input at the capacity boundary.
-			this.buffer = new ByteBuffer (27994) {
+			this.buffer = new ByteBuffer (CbRfcUtils.SEGMENT_SIZE) {
 				ResizingEnabled = false
 			};
 			this.connection = connection;
@@ -24,8 +24,8 @@ namespace SAP.Middleware.Connector
 			// last one.
 			buffer.Append (new byte [] {
 				// RFCID = CBRFC segment
-				0x5E,
-				0x48,
+				CbRfcUtils.CBRFC_SEGMENT_BEGIN,
+				CbRfcUtils.CBRFC_HEADER,
 				0x03,
 				0x03,
 				0x00
@@ -158,7 +158,7 @@ namespace SAP.Middleware.Connector
 		{
 			RFCID rcid;
 			if (isLastSegment) {
-				buffer [0] = 0x24;
+				buffer [0] = CbRfcUtils.CBRFC_LAST_SEGMENT_BEGIN;
 				rcid = RFCID.CbRfcLastSegment;
 			} else
 				rcid = RFCID.CbRfcSegment;
@@ -173,7 +173,7 @@ namespace SAP.Middleware.Connector
 
 			// Every following segment starts with 0x5E; only the first one carries the code page
 			// and mask header.
-			buffer.Append ((byte) 0x5E);
+			buffer.Append (CbRfcUtils.CBRFC_SEGMENT_BEGIN);
 		}
 	}
 }

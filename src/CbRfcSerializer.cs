@@ -36,7 +36,7 @@ namespace SAP.Middleware.Connector
         internal void Close()
         {
             // The end marker 69 has to come before Close, or it would not reach the stream.
-            compressor.Append((byte)69);
+            compressor.Append(CbRfcUtils.EXECUTE);
             compressor.Close();
         }
 
@@ -69,7 +69,7 @@ namespace SAP.Middleware.Connector
                         break;
                     default:
                         SerializeName(parameter.Metadata.Name, false);
-                        compressor.Append((byte)68);
+                        compressor.Append(CbRfcUtils.METADATA);
                         IRfcTypeMetadata valueTypeMetadata = parameter.Metadata.TypeMetadata;
                         // A scalar parameter is written as a single-column structure header with
                         // flag 4096, followed by its type and value.
@@ -93,10 +93,10 @@ namespace SAP.Middleware.Connector
         {
             // 84 marks a parameter named in the supply-out list, 81 a parameter that carries a
             // value.
-            compressor.Append(requested ? (byte)84 : (byte)81);
+            compressor.Append(requested ? CbRfcUtils.PARAM_REQUEST_BY_NAME : CbRfcUtils.PARAM_WITH_METADATA);
             // Names are cut to 30 UTF-16 chars before encoding, so the byte length can go above 30
             // for multi-byte text but stays well within one byte.
-            byte[] bytes = Encoding.UTF8.GetBytes(name.Length > 30 ? name.Substring(0, 30) : name);
+            byte[] bytes = Encoding.UTF8.GetBytes(name.Length > CbRfcUtils.RFC_ABAP_NAME_LENGTH ? name.Substring(0, CbRfcUtils.RFC_ABAP_NAME_LENGTH) : name);
             compressor.Append(Convert.ToByte(bytes.Length));
             compressor.Append(bytes);
         }
@@ -129,7 +129,7 @@ namespace SAP.Middleware.Connector
         {
             // Data types numbered 24 and above are sent by their dictionary name, lower ones by
             // their ABAP type name.
-            var typeName = (int) typeMetadata.DataType >= 24
+            var typeName = typeMetadata.DataType >= RfcDataType.STRUCTURE
                 ? Encoding.UTF8.GetBytes(typeMetadata.DdicName)
                 : Encoding.UTF8.GetBytes(RfcUtilities.RfcDataTypeToAbapTypeName(typeMetadata.DataType));
             if (typeName != null)
@@ -185,13 +185,13 @@ namespace SAP.Middleware.Connector
             switch (eltType)
             {
                 case RfcDataType.INT1:
-                    if (addComprMode) compressor.Append((byte)78);
+                    if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_NONE);
                     compressor.Append(container.GetByte(elementIndex));
                     break;
                 case RfcDataType.INT2:
                 case RfcDataType.TMINUTE:
                 case RfcDataType.CDAY:
-                    if (addComprMode) compressor.Append((byte)78);
+                    if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_NONE);
                     compressor.AppendInt16(container.GetShort(elementIndex));
                     break;
                 case RfcDataType.DTMONTH:
@@ -199,27 +199,27 @@ namespace SAP.Middleware.Connector
                 case RfcDataType.DTDAY:
                 case RfcDataType.TSECOND:
                 case RfcDataType.INT4:
-                    if (addComprMode) compressor.Append((byte)78);
+                    if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_NONE);
                     compressor.AppendInt32(container.GetInt(elementIndex));
                     break;
                 case RfcDataType.INT8:
                 case RfcDataType.UTCMINUTE:
                 case RfcDataType.UTCSECOND:
                 case RfcDataType.UTCLONG:
-                    if (addComprMode) compressor.Append((byte)78);
+                    if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_NONE);
                     compressor.AppendInt64(container.GetLong(elementIndex));
                     break;
                 case RfcDataType.FLOAT:
-                    if (addComprMode) compressor.Append((byte)78);
+                    if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_NONE);
                     compressor.AppendDouble(container.GetDouble(elementIndex));
                     break;
                 case RfcDataType.DECF34:
                 case RfcDataType.DECF16:
-                    if (addComprMode) compressor.Append((byte)78);
+                    if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_NONE);
                     compressor.Append(container.GetByteArray(elementIndex));
                     break;
                 case RfcDataType.NUM:
-                    if (addComprMode) compressor.Append((byte)77);
+                    if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_NUM);
                     compressor.AppendNum(container.GetString(elementIndex));
                     break;
                 case RfcDataType.BYTE:
@@ -227,32 +227,32 @@ namespace SAP.Middleware.Connector
                     // ones are sent at full length.
                     if (MetadataLength(container.GetElementMetadata(elementIndex)) > 15)
                     {
-                        if (addComprMode) compressor.Append((byte)76);
+                        if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_BIN_TRIM_RIGHT);
                         compressor.AppendTrimRight(container.GetByteArrayReference(elementIndex));
                     }
                     else
                     {
-                        if (addComprMode) compressor.Append((byte)78);
+                        if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_NONE);
                         compressor.Append(container.GetByteArrayReference(elementIndex));
                     }
                     break;
                 case RfcDataType.BCD:
-                    if (addComprMode) compressor.Append((byte)78);
+                    if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_NONE);
                     // BCD bytes are written at their metadata length, which depends on whether the
                     // connection is Unicode.
                     compressor.Append((byte[])container.GetObject(elementIndex), MetadataLength(container.GetElementMetadata(elementIndex)));
                     break;
                 case RfcDataType.XSTRING:
-                    if (addComprMode) compressor.Append((byte)88);
+                    if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_XSTRING);
                     compressor.AppendXString(container.GetByteArrayReference(elementIndex));
                     break;
                 case RfcDataType.STRING:
-                    if (addComprMode) compressor.Append((byte)83);
+                    if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_STRING);
                     compressor.AppendString(container.GetString(elementIndex));
                     break;
                 case RfcDataType.DATE:
                 case RfcDataType.TIME:
-                    if (addComprMode) compressor.Append((byte)67);
+                    if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_CHAR_VAR_LEN);
                     compressor.AppendCharArray(container.GetCharArray(elementIndex));
                     break;
                 case RfcDataType.CHAR:
@@ -261,17 +261,17 @@ namespace SAP.Middleware.Connector
                     int l = MetadataLength(container.GetElementMetadata(elementIndex));
                     if (l > 16383)
                     {
-                        if (addComprMode) compressor.Append((byte)83);
+                        if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_STRING);
                         compressor.AppendString(container.GetString(elementIndex));
                     }
                     else if (l > 4)
                     {
-                        if (addComprMode) compressor.Append((byte)67);
+                        if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_CHAR_VAR_LEN);
                         compressor.AppendCharArray(container.GetString(elementIndex));
                     }
                     else
                     {
-                        if (addComprMode) compressor.Append((byte)79);
+                        if (addComprMode) compressor.Append(CbRfcUtils.COMPR_MODE_CHAR);
                         compressor.Append(connection.CodepageConverter.GetBytes(container.GetCharArray(elementIndex)));
                     }
                     break;
@@ -296,7 +296,7 @@ namespace SAP.Middleware.Connector
 
             SerializeName(parameter.Metadata.Name, false);
             RfcStructureMetadata structureMetadata = structure.Metadata;
-            compressor.Append((byte)68);
+            compressor.Append(CbRfcUtils.METADATA);
             SerializeColumnCount(CbRfcUtils.FlatStructureColumnCount(structureMetadata), 4096);
             SerializeTypeName(structureMetadata);
             SerializeStructureMetadata(structureMetadata);
@@ -339,7 +339,7 @@ namespace SAP.Middleware.Connector
                 else
                 {
                     // A null element is written as marker 73 (initial) without any value.
-                    compressor.Append((byte)73);
+                    compressor.Append(CbRfcUtils.COMPR_INITIAL);
                 }
             }
         }
@@ -359,7 +359,7 @@ namespace SAP.Middleware.Connector
                 }
                 else
                 {
-                    compressor.Append((byte)73);
+                    compressor.Append(CbRfcUtils.COMPR_INITIAL);
                 }
             }
         }
@@ -389,7 +389,7 @@ namespace SAP.Middleware.Connector
             // tables in a column pass their row index, 1 and up, and get no marker at all, so the
             // first row's inner table, at row index 0, is the only one that carries 75.
             if (rowIndexWrtSuperTable < 1)
-                compressor.Append(rowIndexWrtSuperTable == 0 ? (byte)75 : (byte)68);
+                compressor.Append(rowIndexWrtSuperTable == 0 ? CbRfcUtils.COMPR_MODE_TABLE : CbRfcUtils.METADATA);
             // Only top-level TABLES parameters (row index -1) get a table id, and only when the
             // connection has delta set; every other table writes id 0.
             var dmId = rowIndexWrtSuperTable == -1 && connection.control.delta ? Convert.ToUInt16(connection.GetNextDMTableId(table)) : (ushort)0;
@@ -441,7 +441,7 @@ namespace SAP.Middleware.Connector
                         RfcTrace.WriteText("All values initial in column {0} of table {1} [{2}] ({3} rows)", 
                             fieldPath.CurrentPath, table.Metadata.Name, table.Metadata.LineType.Name, table.RowCount);
                     }
-                    compressor.Append((byte)73);
+                    compressor.Append(CbRfcUtils.COMPR_INITIAL);
                 }
                 else if (colValues.SingleValue(table, fieldPath))
                 {
@@ -528,7 +528,7 @@ namespace SAP.Middleware.Connector
             {
                 // Marker 86 with count 1 means one value stands for every row, so only row 0's
                 // element is written.
-                compressor.Append((byte)86);
+                compressor.Append(CbRfcUtils.COMPR_MODE_VALUE);
                 compressor.Append((byte)1);
                 SerializeElement((RfcStructure) fieldPath.LocateStructure(table[0]), fieldPath.GetElementIndex());
                 if (cbRfcTraceOn) RfcTrace.EndApi(MethodBase.GetCurrentMethod());
@@ -546,7 +546,7 @@ namespace SAP.Middleware.Connector
             if (cbRfcTraceOn) RfcTrace.BeginApi(this, MethodBase.GetCurrentMethod(), colValues);
             try
             {
-                compressor.Append((byte)86);
+                compressor.Append(CbRfcUtils.COMPR_MODE_VALUE);
                 var distinctValueCount = colValues.DistinctValuesCount;
                 // Convert.ToByte throws OverflowException above 255, so ScanTable must cap the
                 // distinct values at that number for this path to work.

@@ -582,7 +582,7 @@ namespace SAP.Middleware.Connector
                   throw new RfcInvalidParameterException( "Invalid connection parameter PCS=" + value );
                }
 
-               if (control.pcs == 2)
+               if (control.pcs == NCo2_AbapCodePageConstants.UnicodePCS)
                {
                   control.communication_cp = 4103;
                }

@@ -408,7 +408,7 @@ namespace SAP.Middleware.Connector
 
 			// pcs == 2 marks a Unicode partner, which selects the Uc offsets and lengths.
 			// Otherwise the Nuc ones apply.
-			bool isPartnerUnicode = conn.control.pcs == 2;
+			bool isPartnerUnicode = conn.control.pcs == NCo2_AbapCodePageConstants.UnicodePCS;
 			int length = isPartnerUnicode ? Metadata.UcLength : Metadata.NucLength;
 			// With no destination buffer, the row is built in a fresh UcLength buffer and written
 			// to the connection directly. A caller-supplied buffer is only filled, not sent.
@@ -444,7 +444,7 @@ namespace SAP.Middleware.Connector
 			// at their flattened offsets in declaration order.
 			RfcStructureMetadata type1Meta = Metadata.Flatten();
 
-			bool isPartnerUnicode = conn.control.pcs == 2;
+			bool isPartnerUnicode = conn.control.pcs == NCo2_AbapCodePageConstants.UnicodePCS;
 			int length = isPartnerUnicode ? type1Meta.UcLength : type1Meta.NucLength;
 			int destLength = (dest == null) ? type1Meta.UcLength : dest.Length;
 			bool rfcSendData = (dest == null);
@@ -478,7 +478,7 @@ namespace SAP.Middleware.Connector
 			RfcConnection conn, byte[] dest, 
 			RfcStructureMetadata type1Meta, ref int type1Index)
 		{
-			bool isPartnerUnicode = conn.control.pcs == 2;
+			bool isPartnerUnicode = conn.control.pcs == NCo2_AbapCodePageConstants.UnicodePCS;
 			for (int n = 0; n != Metadata.FieldCount; ++n)
 			{
 				if (Metadata[n].DataType == RfcDataType.STRUCTURE)
@@ -604,7 +604,7 @@ namespace SAP.Middleware.Connector
 				return;
 			}
 
-			bool isPartnerUnicode = conn.control.pcs == 2;
+			bool isPartnerUnicode = conn.control.pcs == NCo2_AbapCodePageConstants.UnicodePCS;
 
 			if (src == null)
 			{
@@ -634,7 +634,7 @@ namespace SAP.Middleware.Connector
 
 			if (src == null)
 			{
-				bool isPartnerUnicode = conn.control.pcs == 2;
+				bool isPartnerUnicode = conn.control.pcs == NCo2_AbapCodePageConstants.UnicodePCS;
 				int bufLength = isPartnerUnicode ? type1Meta.UcLength : type1Meta.NucLength;
 				if (bufLength < length)
 					bufLength = length;
@@ -650,7 +650,7 @@ namespace SAP.Middleware.Connector
 			RfcConnection conn, int length, byte[] src,
 			RfcStructureMetadata type1Meta, ref int type1Index)
 		{
-			bool isPartnerUnicode = conn.control.pcs == 2;
+			bool isPartnerUnicode = conn.control.pcs == NCo2_AbapCodePageConstants.UnicodePCS;
 			for (int n = 0; n != Metadata.FieldCount; ++n)
 			{
 				if (Metadata[n].DataType == RfcDataType.STRUCTURE)
