@@ -174,8 +174,7 @@ namespace SAP.Middleware.Connector
 							// Moving CurrentIndex changes the table's cursor, which stays on the
 							// last row after this method returns.
 							table.CurrentIndex = i;
-							IRfcStructure currentRow = table.CurrentRow;
-							Element((IRfcDataContainer)currentRow, 0, metadata.Elements[0].DataType, metadata.Elements[0].NucLength, "item");
+							Element(table.CurrentRow, 0, metadata.Elements[0].DataType, metadata.Elements[0].NucLength, "item");
 						}
 						return;
 					}
@@ -193,7 +192,7 @@ namespace SAP.Middleware.Connector
 						STag("item");
 						for (int l = 0; l < elementCount; l++)
 						{
-							Element((IRfcDataContainer)currentRow2, l, metadata.Elements[l].DataType, metadata.Elements[l].NucLength, list[l]);
+							Element(currentRow2, l, metadata.Elements[l].DataType, metadata.Elements[l].NucLength, list[l]);
 						}
 						ETag("item");
 					}
@@ -208,7 +207,7 @@ namespace SAP.Middleware.Connector
 				for (int m = 0; m < elementCount2; m++)
 				{
 					string converted_name = RfcXrfcWriter.EscapeTag(metadata2.Elements[m].Name);
-					Element((IRfcDataContainer)irfcStructure, m, metadata2.Elements[m].DataType, metadata2.Elements[m].NucLength, converted_name);
+					Element(irfcStructure, m, metadata2.Elements[m].DataType, metadata2.Elements[m].NucLength, converted_name);
 				}
 			}
 		}
@@ -235,10 +234,10 @@ namespace SAP.Middleware.Connector
 					}
 				case RfcDataType.STRING:
 					{
-						string string2 = record.GetString(index);
-						if (string2 != null && string2.Length > 0)
+						string text = record.GetString(index);
+						if (text != null && text.Length > 0)
 						{
-							WriteText(string2.ToCharArray());
+							WriteText(text.ToCharArray());
 						}
 						break;
 					}
