@@ -77,7 +77,7 @@ namespace SAP.Middleware.Connector
                 return null;
             }
 
-            return (RfcConnection)connections.Dequeue();
+            return connections.Dequeue();
         }
 
         internal bool IsEmpty()

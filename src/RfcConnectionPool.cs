@@ -145,7 +145,7 @@ namespace SAP.Middleware.Connector
                 // Runs before the timer exists, so the null check in AdjustAttributes skips
                 // rescheduling the timer here.
                 AdjustAttributes(this.destination.AllParameters);
-                initConn = new RfcConnection((uint) destination.TraceLevel);
+                initConn = new RfcConnection(destination.TraceLevel);
                 initConn.control.destination = this.destination.Name;
                 initConn.ConnectAsClient(this.destination, this.forRepositoryCalls);
                 poolId = PoolIdFromDestination(this.destination, this.forRepositoryCalls);
@@ -202,7 +202,7 @@ namespace SAP.Middleware.Connector
                             initConn.Dispose();
                             initConn = null;
                             AdjustAttributes(this.destination.AllParameters);
-                            initConn = new RfcConnection((uint) destination.TraceLevel);
+                            initConn = new RfcConnection(destination.TraceLevel);
                             initConn.control.destination = destination.Name;
                             // Clears the password state for the new connection so this logon
                             // attempt is not treated as another failed one.
@@ -1009,7 +1009,7 @@ namespace SAP.Middleware.Connector
                             RemoveInvalidConnections(allocated);
                             if (skipWaiting && allocated.Count < peakConnectionsLimit)
                             {
-                                result = new RfcConnection((uint) destination.TraceLevel);
+                                result = new RfcConnection(destination.TraceLevel);
                                 result.control.destination = destination.Name;
                                 result.ConnectAsClient(destination, forRepositoryCalls);
                                 result.pool = this;

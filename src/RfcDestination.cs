@@ -858,8 +858,8 @@ namespace SAP.Middleware.Connector {
 				if (!parameters.TryGetValue("WSPORT", out val) || String.IsNullOrEmpty(val)) {
 					throw new RfcConfigurationException("Missing required parameter: When using a websocket connection to application server, WSPORT needs to be in the set of configuration parameters.", RfcBaseException.NCO_ERROR_MISSING_PARAMETER);
 				} else {
-					int nTryGetValue;
-					if (int.TryParse(val, out nTryGetValue) == false) { 
+					int parsedValue;
+					if (int.TryParse(val, out parsedValue) == false) { 
 						throw new RfcConfigurationException("WSPORT is not a number", RfcBaseException.NCO_ERROR_MISSING_PARAMETER);
 				}
 				}
@@ -870,14 +870,14 @@ namespace SAP.Middleware.Connector {
 					throw new RfcConfigurationException("Missing required parameter: When using a websocket connection with proxy to application server, PROXY_PORT needs to be in the set of configuration parameters.", RfcBaseException.NCO_ERROR_MISSING_PARAMETER);
 				} else if (parameters.TryGetValue("PROXY_HOST", out val) && !string.IsNullOrEmpty(val) &&
 					parameters.TryGetValue("PROXY_PORT", out val) && !string.IsNullOrEmpty(val)) {
-					int nTryGetValue;
-					if (int.TryParse(val, out nTryGetValue) == false) { 
+					int parsedValue;
+					if (int.TryParse(val, out parsedValue) == false) { 
 						throw new RfcConfigurationException("PROXY_PORT is not a number", RfcBaseException.NCO_ERROR_MISSING_PARAMETER);
 				}
 				}
 				if (parameters.TryGetValue("WS_PING_CHECK_INTERVAL", out val) && !string.IsNullOrEmpty(val)) {
-					int nTryGetValue;
-					if (int.TryParse(val, out nTryGetValue) == false) { 
+					int parsedValue;
+					if (int.TryParse(val, out parsedValue) == false) { 
 						throw new RfcConfigurationException("WS_PING_CHECK_INTERVAL is not a number", RfcBaseException.NCO_ERROR_MISSING_PARAMETER);
 				}
 				}

@@ -14,11 +14,10 @@ namespace SAP.Middleware.Connector
         /// </summary>
         const int MIN_STRING_LEN = 27;
         /// <summary>
-        /// The fraction has 7 digits, so one second is 10,000,000 units despite the constant's
-        /// name.
+        /// The fraction has 7 digits, so one second is 10,000,000 units.
         /// </summary>
-        const Int64 USEC_PER_SECOND = 10000000;
-        const Int64 USEC_PER_DAY = USEC_PER_SECOND * 86400;
+        const Int64 UNITS_PER_SECOND = 10000000;
+        const Int64 UNITS_PER_DAY = UNITS_PER_SECOND * SECONDS_PER_DAY;
 
         /// <summary>
         /// maxValue equals UTCSECOND's maximum times 10,000,000.
@@ -145,10 +144,10 @@ namespace SAP.Middleware.Connector
 
                 // The stored value is (day*86400 + seconds)*10^7 + fraction + 1. The +1 keeps 0
                 // free for the initial value. Example: 0001-01-01T00:00:00.0000000 stores 1.
-                Int64 usecs = ((Convert.ToInt64(YMDToInt(dtyear, dtmonth, dtday)) * SECONDS_PER_DAY) + totalsecs) * USEC_PER_SECOND + frac + 1;
-                if (usecs > maxValue)
+                Int64 units = ((Convert.ToInt64(YMDToInt(dtyear, dtmonth, dtday)) * SECONDS_PER_DAY) + totalsecs) * UNITS_PER_SECOND + frac + 1;
+                if (units > maxValue)
                     throw new RfcTypeConversionException(DATE_OUT_OF_RANGE);
-                currentValue = usecs;
+                currentValue = units;
             }
             catch (Exception ex)
             {
@@ -162,13 +161,13 @@ namespace SAP.Middleware.Connector
                 return string.Empty;
             // Removes the +1 offset. A value of exactly 24:00 on some day comes back as 00:00 of
             // the next day.
-            Int64 usecs = ((Int64)value) - 1;
+            Int64 units = ((Int64)value) - 1;
             int dtday, year, month, day;
-            dtday = Convert.ToInt32(usecs / USEC_PER_DAY);
+            dtday = Convert.ToInt32(units / UNITS_PER_DAY);
             IntToYMD(dtday, out year, out month, out day);
-            usecs = usecs % USEC_PER_DAY;
-            int totalsecs = Convert.ToInt32(usecs / USEC_PER_SECOND);
-            usecs = usecs % USEC_PER_SECOND;
+            units = units % UNITS_PER_DAY;
+            int totalsecs = Convert.ToInt32(units / UNITS_PER_SECOND);
+            units = units % UNITS_PER_SECOND;
 
             int seconds = totalsecs % 3600;
             StringBuilder sb = new StringBuilder(MIN_STRING_LEN);
@@ -176,7 +175,7 @@ namespace SAP.Middleware.Connector
             sb.Append('T');
             AppendHMSToStringBuilder(sb, totalsecs / 3600, seconds / 60, seconds % 60);
             sb.Append('.');
-            sb.Append(usecs.ToString().PadLeft(7, '0'));
+            sb.Append(units.ToString().PadLeft(7, '0'));
             return sb.ToString();
         }
     }

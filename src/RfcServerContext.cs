@@ -75,16 +75,16 @@ namespace SAP.Middleware.Connector
         /// </summary>
         private object FindHandlerInstance(Type t)
         {
-            foreach (object obj2 in this.handlerInstances)
+            foreach (object handlerInstance in this.handlerInstances)
             {
-                if (obj2.GetType() == t)
+                if (handlerInstance.GetType() == t)
                 {
-                    return obj2;
+                    return handlerInstance;
                 }
             }
-            object obj3 = Activator.CreateInstance(t);
-            this.handlerInstances.Add(obj3);
-            return obj3;
+            object newInstance = Activator.CreateInstance(t);
+            this.handlerInstances.Add(newInstance);
+            return newInstance;
         }
 
         public string FunctionName

@@ -694,26 +694,26 @@ namespace SAP.Middleware.Connector
                 var record = recordStack.Peek();
                 if (record is IRfcTable && expectRowTag)
                 {
-                    var rootStruct = (IRfcTable)record;
+                    var currentTable = (IRfcTable)record;
                     expectRowTag = false;
                     closedNestedRowTag = false;
 
                     if (tableNestLevels[currentTableNestLevelIndex] == 0)
                     {
-                        rootStruct.Append(1);
+                        currentTable.Append(1);
                         tableNestLevels[currentTableNestLevelIndex]++;
                         // A row type with one unnamed element is a table of plain values, such as
                         // a table of strings or integers. Its row tag holds the value directly,
                         // with no field tag.
-                        if (rootStruct.Metadata.ElementCount == 1 && rootStruct.Metadata.Elements[0].Name.Length == 0)
+                        if (currentTable.Metadata.ElementCount == 1 && currentTable.Metadata.Elements[0].Name.Length == 0)
                         {
-                            switch (rootStruct.Metadata.Elements[0].DataType)
+                            switch (currentTable.Metadata.Elements[0].DataType)
                             {
                                 case RfcDataType.STRUCTURE:
                                     currentState = State.INITIAL;
                                     break;
                                 case RfcDataType.TABLE:
-                                    var table = rootStruct.GetTable(0);
+                                    var table = currentTable.GetTable(0);
                                     recordStack.Push(table);
                                     currentState = State.INITIAL;
                                     expectRowTag = true;
@@ -741,19 +741,19 @@ namespace SAP.Middleware.Connector
                     {
                         // Same handling as the first row, for rows of a table whose row counter is
                         // already above 0.
-                        rootStruct.Append(1);
+                        currentTable.Append(1);
                         tableNestLevels[currentTableNestLevelIndex]++;
                         // nested scalar (e.g. string/integer) table
-                        if (rootStruct.Metadata.ElementCount == 1 && rootStruct.Metadata.Elements[0].Name.Length == 0)
+                        if (currentTable.Metadata.ElementCount == 1 && currentTable.Metadata.Elements[0].Name.Length == 0)
                         {
-                            switch (rootStruct.Metadata[0].DataType)
+                            switch (currentTable.Metadata[0].DataType)
                             {
                                 case RfcDataType.STRUCTURE:
                                     currentState = State.INITIAL;
                                     break;
 
                                 case RfcDataType.TABLE:
-                                    var table = (RfcTable)rootStruct.GetTable(0);
+                                    var table = (RfcTable)currentTable.GetTable(0);
                                     recordStack.Push(table);
                                     currentState = State.INITIAL;
                                     expectRowTag = true;
@@ -1165,15 +1165,15 @@ namespace SAP.Middleware.Connector
                     {
                         // check whether we've got an escaped character, i.e. &#dd;, 
                         // 'd' being a decimal digit of the char value
-                        var utf16LobyteChar = buffer[i + 1];
-                        var _CurChar = buffer[i + 2];
-                        if (utf16LobyteChar >= '0' && utf16LobyteChar <= '9' && 
-                            _CurChar >= '0' && _CurChar <= '9' && 
+                        var tensDigit = buffer[i + 1];
+                        var onesDigit = buffer[i + 2];
+                        if (tensDigit >= '0' && tensDigit <= '9' && 
+                            onesDigit >= '0' && onesDigit <= '9' && 
                             buffer[i + 3] == ';')
                         {
                             // Only two digits are supported, so only byte values 0 to 99 can be
                             // expressed this way.
-                            valueBuffer.Append((byte)(((utf16LobyteChar - '0') * 10) + (_CurChar - '0')));
+                            valueBuffer.Append((byte)(((tensDigit - '0') * 10) + (onesDigit - '0')));
                             i += 4;
                         }
                         else

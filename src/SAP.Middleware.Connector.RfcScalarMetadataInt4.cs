@@ -186,7 +186,7 @@ namespace SAP.Middleware.Connector
 
         internal override int GetInt(ref Object value)
         {
-            return value == null ? (int)0 : (int)value;
+            return value == null ? 0 : (int)value;
         }
 
         internal override long GetLong(ref Object value)

@@ -229,7 +229,7 @@ namespace SAP.Middleware.Connector
             // end-tag check is skipped until then. The loop also stops when the 500-byte buffer is
             // full; if the end tag is still missing at that point, the check after the loop
             // reports it.
-            while (readLength < recBuffer.Length && (readLength < 129 || (endTagNotFound = !WebSocketHelper.IsEndTag(recBuffer, readLength))))
+            while (readLength < recBuffer.Length && (readLength < WebSocketHelper.minimalUpgradeHandshakeSizeFromServer || (endTagNotFound = !WebSocketHelper.IsEndTag(recBuffer, readLength))))
             {
                 try
                 {
@@ -395,7 +395,7 @@ namespace SAP.Middleware.Connector
                 {
                     // 0x82 is FIN set with opcode 2 (binary), so every payload goes out as a
                     // single, unfragmented binary frame.
-                    channelDriver.WriteByte(0x82);
+                    channelDriver.WriteByte(WebSocketHelper.BINARY_FRAME_FIN);
                     // RFC 6455 length encoding: up to 125 fits in the seven length bits, 126 to
                     // 65535 uses a 16-bit extended length and anything larger a 64-bit one. The
                     // high bit (0x80) marks the frame as masked, which a client frame must always
@@ -405,17 +405,17 @@ namespace SAP.Middleware.Connector
                         // 0xFF is the mask bit plus the value 127, announcing an 8-byte length.
                         // For example, 70000 bytes is sent as FF followed by 00 00 00 00 00 01 11
                         // 70.
-                        channelDriver.WriteByte(0xFF);
-                        byte[] temp0 = RfcUtilities.LongAsByteArray(payloadlength);
-                        channelDriver.Write(temp0, temp0.Length);
+                        channelDriver.WriteByte(PAYLOAD_LENGTH_64BIT_MASKED);
+                        byte[] lengthBytes = RfcUtilities.LongAsByteArray(payloadlength);
+                        channelDriver.Write(lengthBytes, lengthBytes.Length);
                     }
-                    else if (payloadlength >= 126) //0xFE
+                    else if (payloadlength >= WebSocketHelper.PAYLOAD_LENGTH_16BIT)
                     {
                         // 0xFE is the mask bit plus the value 126, announcing a 2-byte length. For
                         // example, 300 bytes is sent as FE 01 2C.
-                        channelDriver.WriteByte(0xFE);
-                        byte[] temp0 = RfcUtilities.ShortAsByteArray((ushort)payloadlength);
-                        channelDriver.Write(temp0, temp0.Length);
+                        channelDriver.WriteByte(PAYLOAD_LENGTH_16BIT_MASKED);
+                        byte[] lengthBytes = RfcUtilities.ShortAsByteArray((ushort)payloadlength);
+                        channelDriver.Write(lengthBytes, lengthBytes.Length);
                     }
                     else
                     {
@@ -456,7 +456,7 @@ namespace SAP.Middleware.Connector
         {
             // 0x88 is FIN plus the close opcode, and 0x80 is a masked frame with a payload length
             // of zero. Even with no payload, the 4-byte mask key must still follow.
-            channelDriver.WriteByte(0x88);
+            channelDriver.WriteByte(WebSocketHelper.CLOSE_FIN);
             channelDriver.WriteByte((byte) 0x80);
             CreateNewMask();
             channelDriver.Write(wsh.currentMask, wsh.currentMask.Length);
@@ -469,7 +469,7 @@ namespace SAP.Middleware.Connector
         /// </summary>
         internal override void SendPong(byte[] buffer)
         {
-            channelDriver.WriteByte(0x8A);
+            channelDriver.WriteByte(WebSocketHelper.PONG_FIN);
             // The length is OR-ed into one byte, so the pong payload must be at most 125 bytes,
             // the limit for a control frame. A longer buffer would corrupt the header.
             channelDriver.WriteByte((byte) (0x80 | buffer.Length));
@@ -532,7 +532,7 @@ namespace SAP.Middleware.Connector
                         RfcTrace.WriteText("Closing with receiving wrong package");
                         break;
                     }
-                    else if ((readByte & 0x0F) == 0x09)//ping
+                    else if ((readByte & 0x0F) == OPCODE_PING)
                     {
                         bool isMasked = wsh.ReadIfMasked(channelByte);
                         //ping
@@ -595,7 +595,7 @@ namespace SAP.Middleware.Connector
                     // The stream is only read if a ping is already waiting on it. With no ping,
                     // only the activity time is refreshed and the connection is kept open, as
                     // described above.
-                    if (channelDriver.CheckByteOnStream(0x9))
+                    if (channelDriver.CheckByteOnStream(OPCODE_PING))
                     {
                         //ping
                         int headerB1 = channelDriver.ReadByte();
