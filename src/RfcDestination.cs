@@ -1499,25 +1499,25 @@ namespace SAP.Middleware.Connector {
 
 		public String PoolSize {
 			get {
-				return GetParameter("POOL_SIZE") ?? Convert.ToString(10);
+				return GetParameter("POOL_SIZE") ?? Convert.ToString(RfcConnectionPool.POOLSIZE_DEFAULT);
 			}
 		}
 
 		public String PeakConnectionsLimit {
 			get {
-				return GetParameter("MAX_POOL_SIZE") ?? Convert.ToString(10);
+				return GetParameter("MAX_POOL_SIZE") ?? Convert.ToString(RfcConnectionPool.PEAK_CONN_LIMIT_DEFAULT);
 			}
 		}
 
 		public String PoolIdleTimeout {
 			get {
-				return GetParameter("POOL_IDLE_TIMEOUT") ?? Convert.ToString(3600);
+				return GetParameter("POOL_IDLE_TIMEOUT") ?? Convert.ToString(RfcConnectionPool.POOL_IDLE_TIMEOUT_DEFAULT);
 			}
 		}
 
 		public String ConnectionIdleTimeout {
 			get {
-				return GetParameter("IDLE_TIMEOUT") ?? Convert.ToString(600);
+				return GetParameter("IDLE_TIMEOUT") ?? Convert.ToString(RfcConnectionPool.CONN_IDLE_TIMEOUT_DEFAULT);
 			}
 		}
 
@@ -1531,7 +1531,7 @@ namespace SAP.Middleware.Connector {
 
 		public String IdleCheckTime {
 			get {
-				return GetParameter("IDLE_CHECK_TIME") ?? Convert.ToString(600);
+				return GetParameter("IDLE_CHECK_TIME") ?? Convert.ToString(RfcConnectionPool.IDLE_CHECKTIME_DEFAULT);
 			}
 		}
 
