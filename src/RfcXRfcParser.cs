@@ -644,7 +644,7 @@ namespace SAP.Middleware.Connector
             if (hierarchyLevel == 0)
             {
                 parameterName = fieldName;
-                if (rootRecord == null)
+                if (function != null)
                 {
                     // ignore other parameters
                     certainFieldIndex = function.Metadata.TryNameToIndex(parameterName);

@@ -227,6 +227,17 @@ namespace SAP.Middleware.Connector
                 }
             }
 
+            // The socket is bound here, before the listener thread starts, so a port conflict
+            // reaches Start's catch block and leaves the server Broken.
+            try
+            {
+                listener.Start();
+            }catch(SocketException se)
+            {
+                RfcTrace.LogError(se);
+                throw;
+            }
+
             // Set before the thread starts, so the loop condition is already true when ListenerRun
             // begins.
             listening = true;
@@ -242,18 +253,6 @@ namespace SAP.Middleware.Connector
         {
             if (RfcUtilities.IsTraceOn(traceLevel.level, RfcTracing.FUNCTION_BODY)) RfcTrace.BeginApi(this, MethodInfo.GetCurrentMethod());
 
-            try
-            {
-                // The socket is bound on the listener thread, so a port conflict is thrown there
-                // and does not reach Start's catch block.
-                listener.Start();
-            }catch(SocketException se)
-            {
-                RfcTrace.LogError(se);
-                if (RfcUtilities.IsTraceOn(traceLevel.level, RfcTracing.FUNCTION_BODY)) RfcTrace.EndApi(MethodInfo.GetCurrentMethod(), se);
-                throw;
-            }
-
             // Only the listening flag ends the loop; other exceptions are logged and accepting
             // continues.
             while (listening)
@@ -264,7 +263,7 @@ namespace SAP.Middleware.Connector
                     if (RfcUtilities.IsTraceOn(traceLevel.level, RfcTracing.FUNCTION_BODY)) RfcTrace.WriteText("Accept Tcp Client {0}", tcpClientSocket.ToString());
                     // The count goes up on accept and down in CloseConnection, which is what
                     // limits concurrent clients.
-                    ConnectionCount++;
+                    lock (connections) ConnectionCount++;
                     ThreadPool.QueueUserWorkItem(new WaitCallback(OnProcessClient), new AsyncServerCallbackState(tcpClientSocket, this));
 
                     // At the connection limit, accepting pauses until a connection closes or
@@ -368,7 +367,7 @@ namespace SAP.Middleware.Connector
         internal override void CloseConnection(RfcConnection conn)
         {
             base.CloseConnection(conn);
-            ConnectionCount--;
+            lock (connections) ConnectionCount--;
             allowNewConnections.Set();
         }
 
@@ -550,8 +549,9 @@ namespace SAP.Middleware.Connector
         {
             switch (key)
             {
-                // This checks TCPPORT, while Initialize reads the port from WSPORT.
+                // Initialize reads the port from WSPORT; TCPPORT chooses the server type.
                 case "TCPPORT":
+                case "WSPORT":
                 case "USE_TLS":
                 case "REPOSITORY_DESTINATION":
                     return RfcServer.ReactionType.RESTART;

@@ -2,7 +2,6 @@
 // the record of the transactions it receives.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using SAP.Middleware.Connector;
 
@@ -74,12 +73,6 @@ namespace Backend
                 running[standIn.Server] = standIn;
             }
             standIn.Server.Start();
-            // the server binds its port on its listener thread, after Start has returned
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port) && watch.ElapsedMilliseconds < 10000)
-            {
-                System.Threading.Thread.Sleep(20);
-            }
             return standIn;
         }
 

@@ -40,6 +40,24 @@ namespace SAP.Middleware.Connector.Tests
             Assert.Equal(4, table.RowCount);
         }
 
+        /// <summary>Each top-level tag of a whole-function XRFC document fills its own parameter.</summary>
+        [Fact]
+        public void XrfcDocumentFillsEachTopLevelParameter()
+        {
+            var f = new RfcFunctionMetadata("Z_XRFC");
+            f.AddParameter(new RfcParameterMetadata("ES1", LineType(), RfcDirection.EXPORT, false));
+            f.AddParameter(new RfcParameterMetadata("ES2", LineType(), RfcDirection.EXPORT, false));
+            f.Lock();
+            var function = (RfcFunction)f.CreateFunction();
+            var parser = new RfcXRfcParser(function, new RfcCodepageConverter(4110));
+            byte[] xml = System.Text.Encoding.UTF8.GetBytes("<ES1><F>A</F></ES1><ES2><F>B</F></ES2>");
+            parser.SetBytes(xml, 0, xml.Length);
+            parser.Parse();
+            parser.SetFinished();
+            Assert.Equal("A", function.GetStructure("ES1").GetString("F"));
+            Assert.Equal("B", function.GetStructure("ES2").GetString("F"));
+        }
+
         [Fact]
         public void CharIntoByteFieldClearsTheOtherBytes()
         {

@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Xunit;
 
@@ -38,12 +36,6 @@ namespace SAP.Middleware.Connector.Tests
             configure?.Invoke(parameters);
             Server = RfcServerManager.GetServer(parameters, handlers, repository);
             Server.Start();
-            // the server binds its port on its listener thread, after Start has returned
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == Port) && watch.ElapsedMilliseconds < 10000)
-            {
-                System.Threading.Thread.Sleep(20);
-            }
         }
 
         internal RfcDestination Destination(Action<RfcConfigParameters> configure = null)

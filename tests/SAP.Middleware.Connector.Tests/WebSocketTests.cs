@@ -129,6 +129,11 @@ namespace SAP.Middleware.Connector.Tests
             using (var lb = new Loopback(Pinging(), repository, typeof(WebSocketTests)))
             {
                 Exercise(lb, null);
+                // a second server on the port in use fails at Start and is left Broken
+                var taken = RfcServerManager.GetServer(new RfcConfigParameters { { "NAME", "TAKEN_" + lb.Port }, { "WSPORT", lb.Port.ToString() }, { "USE_TLS", "0" } },
+                    new[] { typeof(WebSocketTests) }, repository);
+                Assert.Throws<SocketException>(() => taken.Start());
+                Assert.Equal(RfcServerState.Broken, taken.State);
             }
         }
 
