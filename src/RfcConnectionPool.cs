@@ -1407,9 +1407,6 @@ namespace SAP.Middleware.Connector
             if (RfcUtilities.IsTraceOn(RfcTracing.Performance))
                 RfcTrace.LockRequestEntry(MethodBase.GetCurrentMethod(), this);
 
-            // The pools lock is taken first, in the pools-then-pool order of GetPool, because
-            // RemoveFromPools below takes it while the pool lock is held.
-            lock (pools)
             lock (this)
             {
                 if (RfcUtilities.IsTraceOn(RfcTracing.Performance))
